@@ -1,0 +1,156 @@
+namespace techdb
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Data;
+    using System.Linq;
+    using System.Windows.Forms;
+
+    public partial class DatabaseImport
+    {
+        List<HandofcutsEnum> HandofcutsEnumresults;  //contains all results
+        List<MillToolingTables> _MillToolingTables;
+
+        /// <summary>
+        /// Sets HandOfCutID from each hand-of-cut entry's idindex in every mill tooling table tied
+        /// to an applicable tool type, then in ThreadMillCondition. Both connection and transaction
+        /// are passed by ref so every command joins the caller's transaction.
+        /// </summary>
+        public void UpdateMillHandofcut(ref object  _targetConnection, ref object  _targetTransaction)
+        {
+            try
+            {
+
+                string Query = string.Empty;
+        
+
+                // SQLite gets its own command type; every other connection goes through OleDb.
+                ConnectionType _targetconnectiontype = (Utils.IsSQLiteDatabase(ref _targetConnection)) ? ConnectionType.SQLite : ConnectionType.OleDb;
+                DatabaseType targetDatabaseType = Utils.GetDatabaseType(((dynamic)_targetConnection).ConnectionString);
+
+                List<int> ipaAutoChuckApplicableTool = new List<int>();
+                // Tool types 22 and 23 are left out, as are types whose MillApplicableTool is 0.
+                // The first column is read as the type id.
+                Query = "SELECT* FROM MchToolTypeDesc WHERE(MillApplicableTool not in (0)) AND ID NOT IN(22,23)";
+
+                using (var readerCommand = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _targetconnectiontype, Query))
+                {
+                    using (var dtMchToolTypeDesc = readerCommand.ExecuteReader())
+                    {
+                        if (dtMchToolTypeDesc.HasRows)
+                        {
+                            while (dtMchToolTypeDesc.Read())
+                            {
+                                // Convert.ToInt16 throws for ids outside -32768..32767, which
+                                // aborts the whole method through the outer catch before any
+                                // update runs.
+                                ipaAutoChuckApplicableTool.Add(Convert.ToInt16(dtMchToolTypeDesc.GetValue(0)));
+                            }
+                        }
+                    }
+                }
+
+                // With no applicable tool types this loop issues no mill updates, yet the
+                // thread-mill pass below still runs.
+                foreach (HandofcutsEnum _HandofcutsEnumresults in HandofcutsEnumresults)
+                {
+                    foreach (int _ipaAutoChuckApplicableTool in ipaAutoChuckApplicableTool)
+                    {
+                        List<MillToolingTables> _lst = new List<MillToolingTables>();//Local variable
+                        // A tool type may map to several tooling tables, and each one is updated.
+                        _lst = _MillToolingTables.Where(g => g._ToolID == _ipaAutoChuckApplicableTool).OrderBy(g => g._ToolID).ToList();
+                        // Multiple ToolID linked with multiple TableID
+                        for (int i=0; i< _lst.Count; i++)
+                        {
+                            string strTableName = _lst[i]._ToolingTable.ToString();
+
+                            // A failure on one table is logged and skipped, so the remaining
+                            // tables and entries are still updated.
+                            try
+                            {
+                                if (targetDatabaseType == DatabaseType.SQLServer)
+                                {
+
+                                   
+                                        // The N prefix keeps the value as Unicode. The match
+                                        // follows the column's collation, while the other dialects
+                                        // compare upper-cased text. Doubling single quotes keeps a
+                                        // quote inside the value from ending the literal.
+                                        Query = "UPDATE " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  HandOfCut=N'" + _HandofcutsEnumresults.value.Replace("'", "''") + "'";
+
+
+                                  
+                                }
+                                else if (targetDatabaseType == DatabaseType.Access)
+                                {
+                                    Query = "Update " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  Upper(HandOfCut)=Upper('" + _HandofcutsEnumresults.value.Replace("'", "''") + "')";
+                                }
+                                else
+                                {
+                                    // Any non-SQL Server, non-Access database, including SQLite,
+                                    // falls into this UCASE form.
+                                    Query = "Update " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  UCASE(HandOfCut)=UCASE('" + _HandofcutsEnumresults.value.Replace("'", "''") + "')";
+                                }
+
+                                using (var dbCommand = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _targetconnectiontype, Query))
+                                {
+                                    dbCommand.ExecuteNonQuery();
+                                }
+                               
+                            }
+                            catch (Exception ex)
+                            {
+                                // The failing query text is logged with the error so the skipped
+                                // row can be traced.
+                                AddLogs("Error : " + Query + " @ " + ex.Message);
+                            }
+                        }
+                    }
+
+
+                }
+
+                // Runs after all mill tables, once per hand-of-cut entry, with the same
+                // per-dialect matching.
+                foreach (HandofcutsEnum _HandofcutsEnumresults in HandofcutsEnumresults)
+                {
+                    string strTableName = "ThreadMillCondition";
+                    string ThreadQuery = string.Empty;
+                    try
+                    {
+                        if (targetDatabaseType == DatabaseType.SQLServer)
+                        {
+                            ThreadQuery = "UPDATE " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  HandOfCut=N'" + _HandofcutsEnumresults.value.Replace("'", "''") + "'";
+                        }
+                        else if (targetDatabaseType == DatabaseType.Access)
+                        {
+                            ThreadQuery = "Update " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  Upper(HandOfCut)=Upper('" + _HandofcutsEnumresults.value.Replace("'", "''") + "')";
+                        }
+                        else
+                        {
+                            ThreadQuery = "Update " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  UCASE(HandOfCut)=UCASE('" + _HandofcutsEnumresults.value.Replace("'", "''") + "')";
+                        }
+
+                        using (var dbCommand = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _targetconnectiontype, ThreadQuery))
+                        {
+                            dbCommand.ExecuteNonQuery();
+                        }
+
+                    }
+                    catch (Exception ex)
+                    {
+                        AddLogs("Error : " + ThreadQuery + " @ " + ex.Message);
+                    }
+                }
+				
+            }
+            catch (Exception ex)
+            {
+                // A failure outside the per-update catches, such as reading tool types or an unset
+                // list, ends the whole method and is only logged.
+                AddLogs(ex.Message);
+            }
+        }
+
+    }
+}

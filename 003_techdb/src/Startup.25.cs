@@ -1,0 +1,32 @@
+using System;
+using System.IO.Compression;
+using System.Dynamic;
+using System.Data.SQLite;
+using System.Timers;
+using System.Windows.Forms;
+using System.Data.SqlTypes;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using RuntimeBinder = Microsoft.CSharp.RuntimeBinder;
+
+namespace techdb
+{
+    public partial class Startup
+    {
+        async Task<object> UpdateToolMaterial(dynamic args)
+        {
+            // Passed by ref so the lookup can set it; its value is not read afterwards here.
+            bool close = false;
+            var matlibObject = GetMatlibObject(ref close);
+            // A null library object means the material library is unavailable, so a failure status
+            // is returned before any update is attempted.
+            if (matlibObject == null) return new Status(StatusCode.FAILED, "sMatlibIsNotInstalled");
+            return await UpdateToolMaterialAsync(args);
+        }
+
+        async Task<object> UpdateToolBlockFileData(dynamic args)
+        {
+            return await UpdateToolBlockFileDataAsync(args);
+        }
+    }
+}

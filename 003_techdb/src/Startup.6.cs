@@ -1,0 +1,180 @@
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace techdb
+{
+    public partial class Startup
+    {
+        public Task UpdateToolBlockFileDataAsync(dynamic args)
+        {
+            return Task.Run(() =>
+            {
+                string connstring = GetConnectionString();
+                ConnectionFactory connectionFactory = new ConnectionFactory();
+                dynamic _connection = null;
+                dynamic _trasanction = null;
+                dynamic mConnection = null;
+                Utils.GetDatabaseType(connstring);
+
+                mConnection = connectionFactory.GetConnection(connstring);
+                // This connection is only probed for its database type and is not opened; the
+                // using block below reassigns the variable to a fresh connection.
+                ConnectionType connectionType = Utils.IsSQLiteDatabase(ref mConnection) ? ConnectionType.SQLiteType : ConnectionType.SQLServerType;
+                
+                using (mConnection = connectionFactory.GetConnection(connstring))
+                {
+                    mConnection.Open();
+                    using (_trasanction = mConnection.BeginTransaction())
+                    {
+                        // The inner replace runs first, so a path containing the 2024 folder
+                        // becomes the 2026 one and the outer replace then finds nothing more to
+                        // change; paths with neither folder name are left as they are.
+                        string updatequery = "update MTToolCrib  set ToolBlock_FilePath = replace (replace(ToolBlock_FilePath,'CAMWorks2024x64','CAMWorks2026x64'),'CAMWorks2025x64','CAMWorks2026x64')";
+						Console.WriteLine(updatequery);
+                        var command = ConnectionFactory.GetDbCommand(ref mConnection, ref _trasanction, connectionType, updatequery);
+
+                        using (command)
+                        {
+                            command.ExecuteNonQuery();
+                        }
+                        // Each table is rewritten and committed in its own transaction, so a
+                        // failure on the second table leaves the first table's path changes in
+                        // place.
+                        _trasanction.Commit();
+                    }
+
+                    using (_trasanction = mConnection.BeginTransaction())
+                    {
+                        string updatequery = "update TurnToolTurretTools  set ToolBlock_FilePath = replace (replace(ToolBlock_FilePath,'CAMWorks2024x64','CAMWorks2026x64'),'CAMWorks2025x64','CAMWorks2026x64')";
+						Console.WriteLine(updatequery);
+                        var command = ConnectionFactory.GetDbCommand(ref mConnection, ref _trasanction, connectionType, updatequery);
+
+                        using (command)
+                        {
+                            command.ExecuteNonQuery();
+                        }
+                        _trasanction.Commit();
+                    }
+
+                }
+
+                // Only the scan and refresh are guarded here; an exception from the path rewrite
+                // above escapes the task instead of producing a FAILED status.
+                try
+                {
+                    List<tbdinffileSchema> result_tbdinffileSchema = getresultsschema();
+                    Console.WriteLine("created result_tbdinffileSchema");
+                    using (_connection = connectionFactory.GetConnection(connstring))
+                    {
+                        _connection.Open();
+                        connectionType = Utils.IsSQLiteDatabase(ref _connection) ? ConnectionType.SQLiteType : ConnectionType.SQLServerType;
+                        
+                        RefreshAllToolBlockFile_new(connectionType, ref _connection, result_tbdinffileSchema);
+
+                        Console.WriteLine("completed Tool Block file updation");
+
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("Error (UpdateToolBlockAsync): " + ex.Message);
+                    return new Status(StatusCode.FAILED, ex.Message);
+                }
+
+                return new Status(StatusCode.SUCCESS, "sUpdated");
+
+            });
+        }
+
+        private List<tbdinffileSchema> getresultsschema() 
+            {
+                List<tbdinffileSchema> result = new List<tbdinffileSchema>();
+                string path = getVirtualMachinePath();
+
+                // GetDirectoryName on a path ending in a backslash returns that same folder
+                // without the trailing separator.
+                if (path.EndsWith("\\"))
+                {
+                    path = Path.GetDirectoryName(path);
+                }
+                int i;
+                string blockpath;
+                string blockname = "";
+                string displayablename;
+
+                string[] files = Directory.GetFiles(path, "*.tbdinf", SearchOption.AllDirectories);
+
+                for (var index = 0; index < files.Length; index++)
+                {
+                    // Record numbers start at 1, following the order Directory.GetFiles returns.
+                    i = index + 1;
+                    blockpath = files[index].ToString().Trim();
+                    // Files whose extension matches the pattern in another case keep the block
+                    // name from the previous file, because blockname is not reset per file.
+                    if (blockpath.Contains(".tbdinf"))
+                    {
+                        // The length is one short of the text after the last backslash. For
+                        // "C:\\vm\\a.tbdinf" that is "a.tbdin", so the lowercase replace no longer
+                        // matches and the shortened name is kept.
+                        blockname = (blockpath.Substring((blockpath.LastIndexOf('\\') + 1), ((blockpath.Length - 1) - blockpath.LastIndexOf('\\'))
+                         ).Replace(".tbdinf", "")).Trim().ToString();
+                    }
+                    else if (blockpath.Contains(".TBDINF"))
+                    {
+                        blockname = (blockpath.Substring((blockpath.LastIndexOf('\\') + 1), ((blockpath.Length - 1) - blockpath.LastIndexOf('\\'))
+                        ).Replace(".TBDINF", "")).Trim().ToString();
+                    }
+
+                    displayablename = "TBDINF";
+                    result.Add(new tbdinffileSchema(i, blockpath, blockname, displayablename));
+                }
+                return result.ToList();
+            }
+
+        /// <summary>
+        /// Replaces any existing TurnToolBlock_bkup with a fresh copy of TurnToolBlock's current
+        /// rows.
+        /// </summary>
+        private void RefreshToolBlockFileTable(ConnectionType connectionType, ref object _connection, ref object _trasanction)
+        {
+            string ToolBlockTableName = "TurnToolBlock";
+            string selectquery = string.Empty;
+
+            var command = ConnectionFactory.GetDbCommand(ref _connection, ref _trasanction, connectionType);
+
+                using (command)
+                {
+                    command.Connection = _connection;
+                    // The old backup is dropped first because both the SQLite CREATE TABLE AS and
+                    // the SQL Server SELECT INTO fail when the target table already exists.
+                    if (IsTablePresentInDB(ref _connection, ToolBlockTableName + "_bkup"))
+                    {
+                        Console.WriteLine("Deleting ToolBlockFileTableName_bkup table...");
+                        selectquery = "DROP TABLE [" + ToolBlockTableName + "_bkup] " + "";
+                        command.CommandText = selectquery;
+                        command.ExecuteNonQuery();
+                        Console.WriteLine("ToolBlockFileTableName_bkup table deleted");
+                    }
+                    Console.WriteLine("Creating ToolBlockFileTableName_bkup table...");
+                    // SQLite has no SELECT INTO, so each engine gets its own copy statement.
+                    if (ConnectionType.SQLiteType == connectionType)
+                    {
+                        selectquery = "CREATE TABLE " + ToolBlockTableName + "_bkup" + " as SELECT * FROM " + ToolBlockTableName + "";
+                    }
+                    else
+                    {
+                        selectquery = "SELECT " + ToolBlockTableName + ".* INTO " + ToolBlockTableName + "_bkup" + " FROM " + ToolBlockTableName + "";
+                    }
+                    command.Connection = _connection;
+                    command.CommandText = selectquery;
+                    command.ExecuteNonQuery();
+                    Console.WriteLine("ToolBlockFileTableName_bkup table created");
+                }
+                               
+        }
+    }
+}
