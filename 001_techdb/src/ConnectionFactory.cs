@@ -16,7 +16,7 @@ namespace techdb
     {
         private object connection = null;
 
-        public object GetConnection(string connectionString)
+        public dynamic GetConnection(string connectionString)
         {
 
             // A string naming olesqlite.sqlitesource in any letter case goes to SQLite; every
@@ -47,7 +47,7 @@ namespace techdb
 
         }
 
-        public object GetDataAdapter(string query)
+        public dynamic GetDataAdapter(string query)
         {
             // Adapters get the connection string, not the open connection, so they open their own
             // connection and take no part in any transaction on it.
@@ -69,13 +69,13 @@ namespace techdb
         /// Unlike the instance overload, this one chooses by the kind of the given connection and
         /// hands it to the adapter, so the adapter uses that same connection.
         /// </summary>
-        internal static object GetDataAdapter(ref dynamic _connection, string query)
+        internal static dynamic GetDataAdapter(ref dynamic _connection, string query)
         {
 
             var dbType = Utils.GetDatabaseType(ref _connection);
             switch (dbType)
             {
-                case DatabaseType.SQLiteDB:
+                case DatabaseType.SQLite:
                     return new SQLiteDataAdapter(query, _connection);
 
                 case DatabaseType.SQLServer:
@@ -87,13 +87,13 @@ namespace techdb
             }
         }
 
-        internal static object GetDataAdapter(string connectionString, string query)
+        internal static dynamic GetDataAdapter(string connectionString, string query)
         {
 
             var dbType = Utils.GetDatabaseType(connectionString);
             switch (dbType)
             {
-                case DatabaseType.SQLiteDB:
+                case DatabaseType.SQLite:
                     return new SQLiteDataAdapter(query, connectionString);
 
                 case DatabaseType.SQLServer:
@@ -105,7 +105,7 @@ namespace techdb
             }
         }
 
-        internal static object GetDbCommand(ref dynamic connection,
+        internal static dynamic GetDbCommand(ref dynamic connection,
             ref dynamic transaction, ConnectionType connectionType)
         {
             if (connectionType == ConnectionType.SQLiteType)
@@ -131,7 +131,7 @@ namespace techdb
             return null;
         }
 
-        internal static object GetDbCommand(ref dynamic connection,
+        internal static dynamic GetDbCommand(ref dynamic connection,
             ref dynamic transaction, ConnectionType connectionType,
             string query)
         {

@@ -25,7 +25,7 @@ namespace techdb
         
 
                 // SQLite gets its own command type; every other connection goes through OleDb.
-                ConnectionType _targetconnectiontype = (Utils.IsSQLiteDatabase(ref _targetConnection)) ? ConnectionType.SQLite : ConnectionType.OleDb;
+                ConnectionType _targetconnectiontype = (Utils.IsSQLiteDatabase(ref _targetConnection)) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
                 DatabaseType targetDatabaseType = Utils.GetDatabaseType(((dynamic)_targetConnection).ConnectionString);
 
                 List<int> ipaAutoChuckApplicableTool = new List<int>();
@@ -81,7 +81,7 @@ namespace techdb
 
                                   
                                 }
-                                else if (targetDatabaseType == DatabaseType.Access)
+                                else if (targetDatabaseType == DatabaseType.MSAccess)
                                 {
                                     Query = "Update " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  Upper(HandOfCut)=Upper('" + _HandofcutsEnumresults.value.Replace("'", "''") + "')";
                                 }
@@ -122,7 +122,7 @@ namespace techdb
                         {
                             ThreadQuery = "UPDATE " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  HandOfCut=N'" + _HandofcutsEnumresults.value.Replace("'", "''") + "'";
                         }
-                        else if (targetDatabaseType == DatabaseType.Access)
+                        else if (targetDatabaseType == DatabaseType.MSAccess)
                         {
                             ThreadQuery = "Update " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  Upper(HandOfCut)=Upper('" + _HandofcutsEnumresults.value.Replace("'", "''") + "')";
                         }

@@ -16,7 +16,7 @@ public partial class DatabaseImport
             var s = 0;
             var totalRows = 0;
             string cmdText = string.Empty;
-            techdb.ConnectionType conType = Utils.IsSQLiteDatabase(ref _targetConnection) ? ConnectionType.SQLite : ConnectionType.ODBC;
+            techdb.ConnectionType conType = Utils.IsSQLiteDatabase(ref _targetConnection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
             Utils.GetDatabaseType(_targetConnection.ConnectionString);
             var lstCribIDs = new List<int>();
             cmdText = "SELECT distinct CRIBID FROM " + tablename + " order by CRIBID";

@@ -20,7 +20,7 @@ namespace techdb
             try
             {
                 // Picks the command flavour for GetDbCommand from the live connection.
-                ConnectionType _ConnType = (Utils.IsSQLiteDatabase(ref _targetConnection) ? ConnectionType.SQLITE : ConnectionType.MSSQL);
+                ConnectionType _ConnType = (Utils.IsSQLiteDatabase(ref _targetConnection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType);
                 DatabaseType _dbType = Utils.GetDatabaseType(_targetConnection.ConnectionString);
                 strSQLSelect = "SELECT MIN(ID) as MINID from in_GuidebushingConfigurations";
                 dynamic _dbCommand1 = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _ConnType, strSQLSelect);

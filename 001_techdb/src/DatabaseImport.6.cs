@@ -16,7 +16,7 @@ namespace techdb
         #region Position Add PositionToolat Parameter in Operations
         public void UpdateMilloperationPositionToolat(ref object _targetConnection, ref object _targetTransaction)
         {
-            ConnectionType connectionType = (Utils.IsSQLiteDatabase(ref _targetConnection)) ? ConnectionType.SQLITE : ConnectionType.MSSQL;
+            ConnectionType connectionType = (Utils.IsSQLiteDatabase(ref _targetConnection)) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
 
             int nRecordsUpdated = 0;
             List<int> listkeys = new List<int>();

@@ -17,8 +17,8 @@ namespace techdb
         public bool DeleteTableRecords(ref object _sourceConnection, ref object _targetConnection, ref object _sourceTransaction, ref object _targetTransaction, ref List<TDBTables> tables)
         {
             string sqlCommand = string.Empty;
-            ConnectionType _sourceType = Utils.IsSQLiteDatabase(ref _sourceConnection) ? ConnectionType.SQLiteConnection : ConnectionType.SQLServerConnection;
-            ConnectionType _targetType = Utils.IsSQLiteDatabase(ref _targetConnection) ? ConnectionType.SQLiteConnection : ConnectionType.SQLServerConnection;
+            ConnectionType _sourceType = Utils.IsSQLiteDatabase(ref _sourceConnection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
+            ConnectionType _targetType = Utils.IsSQLiteDatabase(ref _targetConnection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
 
             try
             {

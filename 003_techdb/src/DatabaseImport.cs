@@ -20,7 +20,7 @@ namespace techdb
         {
             // The connection kind decides which provider builds the commands and how table columns
             // are read.
-            ConnectionType _targetConntype = Utils.IsSQLiteDatabase(ref _targetConnection) ? ConnectionType.SQLITE : ConnectionType.SQLCLIENT;
+            ConnectionType _targetConntype = Utils.IsSQLiteDatabase(ref _targetConnection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
          int count = 0;
             List<int> opIds = new List<int>();
             // Operations 118 and 119 are always left out of this update.

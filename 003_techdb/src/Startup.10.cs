@@ -45,7 +45,7 @@ src.Add("serverID", args. sourceServerId. ToString ());
 src.Add("databaseName", args. sourceDatabaseName. ToString ());
 src.Add("authenticationMode", args. sourceAuthenticationMode. ToString ());
 src.Add("userId", args. sourceUserId. ToString ());
-src.Add("password", args. sourcePassword ());
+src.Add("password", args. sourcePassword. ToString ());
 sourceDBConnString =Utils. GetSQLServerConnectionString(src);
 }
 else {Console. WriteLine("Invalid source database type");
@@ -58,11 +58,11 @@ else if (args. targetDbType. ToString ()=="ms-access")
 }
 else if (args. targetDbType. ToString ()=="sql")
 {Dictionary <string, string> tgt = new Dictionary <string, string>();
-tgt.Add("serverID", args. sourceServerId. ToString ());
-tgt.Add("databaseName", args. sourceDatabaseName. ToString ());
-tgt.Add("authenticationMode", args. sourceAuthenticationMode. ToString ());
-tgt.Add("userId", args. sourceUserId. ToString ());
-tgt.Add("password", args. sourcePassword ());
+tgt.Add("serverID", args. targetServerId. ToString ());
+tgt.Add("databaseName", args. targetDatabaseName. ToString ());
+tgt.Add("authenticationMode", args. targetAuthenticationMode. ToString ());
+tgt.Add("userId", args. targetUserId. ToString ());
+tgt.Add("password", args. targetPassword. ToString ());
 targetDBConnString =Utils. GetSQLServerConnectionString(tgt);
 }
 else {Console. WriteLine("Invalid target database type");

@@ -1,10 +1,7 @@
 using System;
-using Data.Model;
-using Data.Model.Type;
 using System.Data.SQLite;
 using System.Data.OleDb;
 using System.Collections.Generic;
-using Base.Model;
 using System.Windows.Forms;
 
 namespace techdb

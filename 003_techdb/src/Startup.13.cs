@@ -57,9 +57,9 @@ namespace techdb
                 ConnectionType connectionType;
                 // Selects the command type that GetDbCommand builds; both passes reuse this value.
                 if (Utils.IsSQLiteDatabase(ref connection))
-                    connectionType = ConnectionType.SQLLite;
+                    connectionType = ConnectionType.SQLiteType;
                 else
-                    connectionType = ConnectionType.OleDB;
+                    connectionType = ConnectionType.OleDBType;
                 dynamic outerTransaction = null;
                 using (outerTransaction = connection.BeginTransaction())
                 {

@@ -1015,7 +1015,7 @@ namespace techdb
             }
         }
 
-        public static object _connection = null;
+        public static dynamic _connection = null;
 
         /// <summary>
         /// Reads the stored default, checks that its database is at the expected version, and

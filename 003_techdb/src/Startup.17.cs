@@ -43,7 +43,7 @@ namespace techdb
                     DatabaseImport import = new DatabaseImport();
                     // The connection kind decides how DATA_TYPE is read below: SQLite type codes
                     // versus OleDbType values.
-                    ConnectionType connType = Utils.IsSQLiteDatabase(ref _connection) ? ConnectionType.SQLiteType : ConnectionType.OleDbType;
+                    ConnectionType connType = Utils.IsSQLiteDatabase(ref _connection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
 
                     // Asks GetTableFields to also fill primary key, nullability and constraint
                     // details, which are passed on unchanged into each TableSchema.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using SolidDna;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.IO;
@@ -16,7 +15,7 @@ namespace techdb
         /// Returns JSON text on success but a Status object on failure, so callers must check the
         /// type of the result.
         /// </summary>
-        public async Task<object> Invoke(object args)
+        public async Task<object> Invoke_GetConfigSettings(object args)
         {
             try
             {
@@ -149,11 +148,11 @@ namespace techdb
         {
             // Clears the flag before a single import; the batch path leaves it unchanged.
             isInAnotherProcess = false;
-            return await ImportDatabaseAsync(this,args);  // Make Async Call
+            return await ImportDatabaseAsync(args);  // Make Async Call
         }
         public async Task<object> importDatabaseBatchMode(dynamic args)
         {
-            return await ImportDatabaseBatchModeAsync(this, args); // Make Async Call
+            return await ImportDatabaseBatchModeAsync(args); // Make Async Call
         }
     }
 }

@@ -13,7 +13,7 @@ namespace techdb
 {
     public partial class Startup
     {
-        async Task<object> UpdateToolMaterial(dynamic args)
+        public async Task<object> UpdateToolMaterial(dynamic args)
         {
             // Passed by ref so the lookup can set it; its value is not read afterwards here.
             bool close = false;
@@ -24,7 +24,7 @@ namespace techdb
             return await UpdateToolMaterialAsync(args);
         }
 
-        async Task<object> UpdateToolBlockFileData(dynamic args)
+        public async Task<object> UpdateToolBlockFileData(dynamic args)
         {
             return await UpdateToolBlockFileDataAsync(args);
         }

@@ -42,7 +42,7 @@ namespace techdb
         /// invalid input or database validation issues.</description> </item> <item>
         /// <description><see cref="StatusCode.COMMON_ERROR"/>: An unexpected error occurred during the
         /// operation.</description> </item> </list></returns>
-        public async Task<Status> Start(dynamic args)
+        public async Task<object> Start(dynamic args)
         {
             try
             {

@@ -16,7 +16,7 @@ namespace techdb
 {
         public partial class Startup
     {
-            public async Task<object> Invoke(object args)
+            public async Task<object> Invoke_IsAddinLoaded(object args)
         {
             try
             {

@@ -14,7 +14,7 @@ namespace techdb
         /// link. The result is always a Status, even when an exception is thrown. Cancelling is
         /// reported when either path is null.
         /// </summary>
-        public async Task<object> Invoke(dynamic args)
+        public async Task<object> Invoke_CopyDatabase(dynamic args)
         {
             try
             {

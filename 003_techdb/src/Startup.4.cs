@@ -57,15 +57,16 @@ namespace techdb
 
                 string line = sr.ReadToEnd();
 
-                using (var connectionFactory = new ConnectionFactory())
-                using (var connection = connectionFactory.GetConnection())
+                var connectionFactory = new ConnectionFactory();
+                dynamic connection = connectionFactory.GetConnection(GetConnectionString());
+                using (connection)
                 {
                     connection.Open();
 
-                    using (var tran = connection.BeginTransaction())
-                    using (var command = ConnectionFactory.GetDbCommand(connection, Utils.IsSQLiteDatabase(connection) ? ConnectionType.sqlite : ConnectionType.msaccess, line))
+                    dynamic tran = connection.BeginTransaction();
+                    using (tran)
+                    using (var command = ConnectionFactory.GetDbCommand(ref connection, ref tran, Utils.IsSQLiteDatabase(ref connection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType, line))
                     {
-                        command.Open();
                         command.ExecuteNonQuery();
                         tran.Commit();
                     }
@@ -84,133 +85,6 @@ namespace techdb
         }
 
 
-        /// <summary>
-        /// Replace database
-        /// </summary>
-        /// <param name="args">File path to replace</param>
-        public async Task<object> ReplaceDatabase(dynamic args)
-        {
-            int count = 0;
-            object[] arrayResult;
-            ExpandoObject result;
-
-            object[] myargs = (object[])args;
-
-            if (myargs.Length == 0)
-            {
-                Console.WriteLine("sArgsFileNotValid");
-                return false;
-            }
-
-            ExpandoObject obj = new ExpandoObject();
-
-            foreach (KeyValuePair<string, dynamic> keyValue in (ExpandoObject)myargs[1])
-            {
-                AddProperty(obj, keyValue.Key, keyValue.Value);
-            }
-
-            string filePath = (string)myargs[0];
-            int isClean = (int)myargs[2];
-
-            #region modulesParse
-            using (var connectionFactory = new ConnectionFactory())
-            using (var connection = connectionFactory.GetConnection())
-            {
-                connection.Open();
-
-                string query1 = "SELECT * FROM TDBModules WHERE Module like '1%'";
-
-                using (var adapter = ConnectionFactory.GetDataAdapter(connection, Utils.IsSQLiteDatabase(connection) ? ConnectionType.sqlite : ConnectionType.msaccess, query1))
-                {
-                    var table1 = new DataTable();
-                    adapter.Fill(table1);
-
-                    List<string> resultString = new List<string>();
-
-                    foreach (DataRow item in table1.Rows)
-                    {
-                        resultString.Add(item[2].ToString() + item[3] + item[4]);
-                    }
-
-                    resultString.Sort();
-                    string mKey = resultString[resultString.Count - 1];
-
-                    result = new ExpandoObject();
-
-                    AddProperty(result, "ime.2.0.0.mainver", mKey[1]);
-                    AddProperty(result, "ime.2.0.0.subver", mKey[2]);
-                    AddProperty(result, "ime.2.0.0.subrel", mKey[3]);
-                }
-
-
-                string query2 = string.Format("UPDATE SetupTable SET mainkey='{0}', subkey='{1}', subrel='{2}'", ((IDictionary<string, object>)result)["ime.2.0.0.mainver"], ((IDictionary<string, object>)result)["ime.2.0.0.subver"], ((IDictionary<string, object>)result)["ime.2.0.0.subrel"]);
-
-                using (var command = ConnectionFactory.GetDbCommand(connection, Utils.IsSQLiteDatabase(connection) ? ConnectionType.sqlite : ConnectionType.msaccess, query2))
-                {
-                    command.Open();
-
-                    count = command.ExecuteNonQuery();
-                }
-            }
-
-            #endregion
-
-            string[] arr = new string[9] {
-                                "turning",
-                                "milling",
-                                "post",
-                                "gridschemas",
-                                "steel",
-                                "pipes",
-                                "titanium",
-                                "aluminium",
-                                "indexables" };
-            string connectionString = myargs[0] + "," + myargs[1] + "," + myargs[2];
-            string res = "0";
-            bool myArray = IsNotNullOrEmpty(arr);
-            if (myArray == false)
-            {
-                arrayResult = new object[6];
-                arrayResult.SetValue(true, 0);
-                arrayResult.SetValue("noChanges", 1);
-                arrayResult.SetValue(res, 2);
-                arrayResult.SetValue("", 3);
-                arrayResult.SetValue("", 4);
-                arrayResult.SetValue(count, 5);
-                return arrayResult;
-            }
-            foreach (var value in arr)
-            {
-                if (value != "")
-                {
-                    Console.WriteLine("GC called");
-                    GC.Collect();
-                    var moduleName = value;
-                    dynamic input = new ExpandoObject();
-                    IDictionary<string, object> descriptor = input;
-
-                    descriptor.Add("filePath", filePath);
-                    descriptor.Add("isClean", isClean);
-                    descriptor.Add("moduleName", moduleName);
-
-                    object[] newArgs = new object[1] { descriptor };
-
-                    res = await SWCAMSonarTechDBHelpers.ImportModuleAsync(newArgs).ConfigureAwait(true);
-                    Console.WriteLine("Getting result at" + res);
-                }
-            };
-            System.GC.Collect();
-            System.GC.WaitForPendingFinalizers();
-
-            arrayResult = new object[6];
-            arrayResult.SetValue(true, 0);
-            arrayResult.SetValue(res, 1);
-            arrayResult.SetValue(connectionString, 2);
-            arrayResult.SetValue(((IDictionary<string, object>)result)["ime.2.0.0.mainver"] + "." + ((IDictionary<string, object>)result)["ime.2.0.0.subver"] + "." + ((IDictionary<string, object>)result)["ime.2.0.0.subrel"], 3);
-            arrayResult.SetValue("", 4);
-            arrayResult.SetValue(count, 5);
-            return arrayResult;
-        }
 
         string GenerateUniqueFileName(string backupFilePath)
         {
@@ -273,7 +147,7 @@ namespace techdb
                         {
                             string sql = string.Format("BACKUP DATABASE [{0}] TO DISK='{1}'", parameters["databaseName"].Trim().Replace("]", "]]"), backUpFilePath);
 
-                            ConnectionType connectionType = Utils.IsSQLiteDatabase(ref connection) ? ConnectionType.sqlite : ConnectionType.msaccess;
+                            ConnectionType connectionType = Utils.IsSQLiteDatabase(ref connection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
                             using (var cmd = ConnectionFactory.GetDbCommand(ref connection, ref transaction, connectionType, sql))
                             {
                                 connection.Open();

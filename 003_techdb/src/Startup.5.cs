@@ -1,4 +1,3 @@
-using Helpers;
 using HostCSharpCore;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -239,57 +238,6 @@ namespace techdb
                 return new Status(StatusCode.FAILED, ex.Message);
             }
         }
-        public async Task<object> OpenHelp(object args)
-        {
-            try
-            {
-                System.Diagnostics.ProcessStartInfo processStartInfo = new System.Diagnostics.ProcessStartInfo();
-                processStartInfo.WindowStyle = ProcessWindowStyle.Normal;
-                processStartInfo.WorkingDirectory = getSolidcamDirectory();
-                processStartInfo.FileName = "HELP\\SolidCAM Web Help.exe";
-                Process.Start(processStartInfo);
-            }
-            catch (Exception ex)
-            {
-                await Host.InvokeAsync("integration", "message", new { id = "FilemanagerOpenHelpdll.dll", message = ex.Message });
-            }
-            return "";
-        }
-        public async Task<object> GetMachineDuty(object args)
-        {
-            Assembly asm = Assembly.GetExecutingAssembly();
-            string uischeme = "file";
-            string jsonPath = Path.Combine(Path.GetDirectoryName(asm.Location), "HOW-TO_Samples", args.ToString(), HostCSharpCore.Utils.Getuischeme(uischeme), "uidata.json");
-            var List_Requirement_Documentation = new List<dynamic>();
-            if (System.IO.File.Exists(jsonPath))
-            {
-                string jsonstring = System.IO.File.ReadAllText(@jsonPath);
-                dynamic d = JsonConvert.DeserializeObject(jsonstring);
-                // This throws if the JSON has no "machines" array, because the dynamic indexer
-                // returns null and foreach cannot enumerate it.
-                foreach (var item in d["machines"])
-                {
-                    List_Requirement_Documentation.Add(item);
-                }
-            }
-            return List_Requirement_Documentation;
-        }
-        public async Task<object> GetPostController(object args)
-        {
-            Assembly asm = Assembly.GetExecutingAssembly();
-            string uischeme = "file";
-            string jsonPath = Path.Combine(Path.GetDirectoryName(asm.Location), "HOW-TO_Samples", args.ToString(), HostCSharpCore.Utils.Getuischeme(uischeme), "uidata.json");
-            var List_Requirement_Documentation = new List<dynamic>();
-            if (System.IO.File.Exists(jsonPath))
-            {
-                string jsonstring = System.IO.File.ReadAllText(@jsonPath);
-                dynamic d = JsonConvert.DeserializeObject(jsonstring);
-                // Only the first post controller is returned. An empty array adds a null entry, so
-                // the list always has one element once the file exists.
-                List_Requirement_Documentation.Add(((IEnumerable<dynamic>)d["postcontrollers"]).FirstOrDefault());
-            }
-            return List_Requirement_Documentation;
-        }
         public async Task<object> GetVirtualMachinelist(object args)
         {
             Assembly asm = Assembly.GetExecutingAssembly();
@@ -469,11 +417,11 @@ namespace techdb
         {
             try
             {
-                var data = getPostFolderPath();
+                var data = getPostControllerPath();
                 if (data != null)
                 {
                     // The registry is read again here, as in GetVirtualMachinePathDetail.
-                    return getPostFolderPath(); 
+                    return getPostControllerPath(); 
                 }
                 else
                 {
@@ -510,18 +458,6 @@ namespace techdb
             return null;
         }
 
-        public async Task<object> OpenMatlibEditor(object args)
-        {
-            try
-            {
-                await Host.InvokeAsync("call", "messagebox", new { text = "Materials Editor Prevent Continuation.Additional Information @Sample Documentation.", icon = HostCSharpCore.Constants.messageboxicon.information, button = HostCSharpCore.Constants.messageboxbutton.ok });
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine(ex.Message);
-            }
-            return null;
-        }
         public Task UpdateStockMaterialAsync(object args)
         {
             return Task<Status>.Run(() =>
@@ -544,7 +480,7 @@ namespace techdb
                     {
                         connection.Open();
                         // Any connection that is not SQLite is handled as MS Access here.
-                        var connectionType = Utils.IsSQLiteDatabase(ref connection) ? ConnectionType.SQLITE : ConnectionType.MSACCESS;
+                        var connectionType = Utils.IsSQLiteDatabase(ref connection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
                         using (transaction = connection.BeginTransaction())
                         {
                             RefreshMaterialsTable(connectionType, ref connection, ref transaction);
@@ -563,77 +499,6 @@ namespace techdb
                 }
                 return new Status(StatusCode.SUCCESS, "sUpdated");
             });
-        }
-        public async Task<object> UpdateToolBlockFileData(object args)
-        {
-            // The work runs only when the "techlibB" tool library form is not open. Otherwise the
-            // user is told to close it first.
-            if (Utils.IsFormPresent<SIMToolLibrary.TLibrary>("techlibB") == false)
-            {
-                var program = await Host.GetOperationProgram();
-                // Files are looked up in <techdb dll folder>\XMLS\<companyId>\<machineId>\prog\.
-                // Only top-level files ending in "_.json" are processed.
-                var folder = Path.GetDirectoryName(Utils.getTechdbDllPath()) + "\\XMLS\\" + program.companyId + "\\" + program.machineId + "\\prog\\";
-                List<string> jsonToSave = new List<string>();
-                if (Directory.Exists(folder))
-                {
-                    var allJson = Directory.GetFiles(folder, "*_.json", SearchOption.TopDirectoryOnly);
-                    foreach (var item in allJson)
-                    {
-                        string text = System.IO.File.ReadAllText(item);
-                        dynamic tldata = JsonConvert.DeserializeObject(text);
-
-                        // This message box is awaited once for every file, before that file's data
-                        // is processed.
-                        await Host.InvokeAsync("call", "messagebox", new { text = "Please refresh tool block table using Tool Library", title = "SolidCAM", icon = HostCSharpCore.Constants.messageboxicon.information, button = HostCSharpCore.Constants.messageboxbutton.ok });
-
-                        // Each of the four geometry keys (optimum, input, base, user) is handled
-                        // on its own. A missing key falls back to Utils.NULL, and the null check
-                        // is what skips it.
-                        dynamic optimumResult = tldata[hexahedren.ToolGeomety + "_" + hexahedren.OPTIMUM] ?? Utils.NULL;
-                        if (optimumResult != null)
-                        {
-                            // The base name passed on is the file path with "_.json" removed. For
-                            // example, "prog\op1_.json" becomes "prog\op1".
-                            var result = CreateToolBlockData(optimumResult, tldata, item.Replace("_.json", ""));
-                            jsonToSave.Add(item);
-                            // Only the optimum and base results are written out, as
-                            // tblib_t<result>.txt in CreateTBD_opdirectory. The input and user
-                            // results are created but not written.
-                            System.IO.File.WriteAllText(CreateTBD_opdirectory.ToString() + @"\tblib_t" + result.ToString() + @".txt", JsonConvert.SerializeObject(optimumResult.result, Newtonsoft.Json.Formatting.Indented));
-                        }
-                        dynamic inputResult = tldata[hexahedren.ToolGeomety + "_" + hexahedren.INPUT] ?? Utils.NULL;
-                        if (inputResult != null)
-                        {
-                            var result = CreateToolBlockData(inputResult, tldata, item.Replace("_.json", ""));
-                            jsonToSave.Add(item);
-                        }
-                        dynamic baseResult = tldata[hexahedren.ToolGeomety + "_" + hexahedren.BASE] ?? Utils.NULL;
-                        if (baseResult != null)
-                        {
-                            var result = CreateToolBlockData(baseResult, tldata, item.Replace("_.json", ""));
-                            jsonToSave.Add(item);
-                            System.IO.File.WriteAllText(CreateTBD_opdirectory.ToString() + @"\tblib_t" + result.ToString() + @".txt", JsonConvert.SerializeObject(baseResult.result, Newtonsoft.Json.Formatting.Indented));
-                        }
-                        dynamic _userResult = tldata[hexahedren.ToolGeomety + "_" + hexahedren.User] ?? Utils.NULL;
-                        if (_userResult != null)
-                        {
-                            var result = CreateToolBlockData(_userResult, tldata, item.Replace("_.json", ""));
-                            jsonToSave.Add(item);
-                        }
-                    }
-                }
-                else
-                {
-                    await Host.InvokeAsync("call", "messagebox", new { title = "Information", text = "Nothing to send..!", icon = HostCSharpCore.Constants.messageboxicon.information, button = HostCSharpCore.Constants.messageboxbutton.ok });
-                }
-                return null;
-            }
-            else
-            {
-                await Host.InvokeAsync("call", "messagebox", new { title = "Information", text = "Ctrl+B not yet closed..!", icon = HostCSharpCore.Constants.messageboxicon.information, button = HostCSharpCore.Constants.messageboxbutton.ok });
-            }
-            return null;
         }
     }
 }

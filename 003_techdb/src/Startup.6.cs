@@ -23,7 +23,7 @@ namespace techdb
                 mConnection = connectionFactory.GetConnection(connstring);
                 // This connection is only probed for its database type and is not opened; the
                 // using block below reassigns the variable to a fresh connection.
-                ConnectionType connectionType = Utils.IsSQLiteDatabase(ref mConnection) ? ConnectionType.SQLiteType : ConnectionType.SQLServerType;
+                ConnectionType connectionType = Utils.IsSQLiteDatabase(ref mConnection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
                 
                 using (mConnection = connectionFactory.GetConnection(connstring))
                 {
@@ -71,7 +71,7 @@ namespace techdb
                     using (_connection = connectionFactory.GetConnection(connstring))
                     {
                         _connection.Open();
-                        connectionType = Utils.IsSQLiteDatabase(ref _connection) ? ConnectionType.SQLiteType : ConnectionType.SQLServerType;
+                        connectionType = Utils.IsSQLiteDatabase(ref _connection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
                         
                         RefreshAllToolBlockFile_new(connectionType, ref _connection, result_tbdinffileSchema);
 

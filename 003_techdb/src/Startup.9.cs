@@ -13,7 +13,7 @@ namespace techdb
 {
     public partial class Startup
     {
-        private object GetMatlibObject(ref bool bIs64BitInstalled)
+        private dynamic GetMatlibObject(ref bool bIs64BitInstalled)
         {
             try
             {
@@ -145,7 +145,7 @@ namespace techdb
                     {
                         _Connection.Open();
 
-                        var conNType = Utils.IsSQLiteDatabase(ref _Connection) ? ConnectionType.SQLite : ConnectionType.Postgres;
+                        var conNType = Utils.IsSQLiteDatabase(ref _Connection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
                         // Tool-material tables are refreshed before the workpiece-material tables,
                         // both over the same open connection.
                         RefreshAllTMCTable(conNType, ref _Connection, result_Matlibschema);
@@ -166,30 +166,6 @@ namespace techdb
             });
         }
 
-        public async Task<dynamic> UpdateToolMaterial(dynamic args)
-        {
 
-            return await UpdateToolMaterialAsync(args);
-        }
-
-        public async Task<dynamic> ImportDatabaseBatchMode(dynamic args)
-        {
-            var connFactory = new ConnectionFactory();
-            string strCnfg = Utils.GetIniPath("atinpath.ini");
-            // Without the ini file there is no database path, so a JSON error is returned instead
-            // of attempting the import.
-            if (Utils.IsFileExist(strCnfg) == false)
-            {
-                LogJson logJson = new LogJson(ErrorCode.INIPATH_NOT_VALID, "Configuration file doesn't exist");
-                string json = JsonConvert.SerializeObject(logJson);
-                return json;
-            }
-            // The connection stays open until the awaited import finishes, because disposal waits
-            // for the await to complete.
-            using (var conn = connFactory.GetConnection(Utils.GetDatabasePath(strCnfg)))
-            {
-                return await connFactory.ImportDatabaseBatchMode(conn, KnowledgeBaseFolder);
-            }
-        }
     }
 }

@@ -11,7 +11,7 @@ namespace techdb
 {
     public partial class Startup
     {
-		public async Task<object> Invoke(dynamic args)
+		public async Task<object> Invoke_GetSQLDatabases(dynamic args)
 		{
 			Status status = new Status();
 			List<string> records = new List<string>();
@@ -28,7 +28,7 @@ namespace techdb
 					{
 						bool isSQLite = Utils.IsSQLiteDatabase(ref conn);
 						String sql = @"SELECT * FROM sys.databases";
-						using (var cmd = ConnectionFactory.GetDbCommand(ref conn, ref transaction, isSQLite ? ConnectionType.SQLITE : ConnectionType.SQLSERVER, sql))
+						using (var cmd = ConnectionFactory.GetDbCommand(ref conn, ref transaction, isSQLite ? ConnectionType.SQLiteType : ConnectionType.OleDBType, sql))
 						{
 							using (var dr = cmd.ExecuteReader())
 							{

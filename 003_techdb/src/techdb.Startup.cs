@@ -10,7 +10,6 @@ using System.Xml;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using techdb.Database;
-using techdb.Utils;
 
 namespace techdb
 {
@@ -151,46 +150,6 @@ namespace techdb
                 Console.WriteLine("Version: " + exception.Message);
             }
             return null;
-        }
-        public async Task<object> RunQueryAutoConnection(dynamic args)
-        {
-            try
-            {
-                Console.WriteLine("RunQueryAutoConnection Start");
-                // The elapsed time is measured in local wall-clock time, so a clock change during
-                // the query skews the reported milliseconds.
-                var startDateTime = System.DateTime.Now;
-                Database.RunQueryStruct result = DatabaseConnectionChecker.RunQueryAutoConnection(args);
-                var endDateTime = System.DateTime.Now;
-                new GoogleAnalytics("RunQueryAutoConnection Time = " + (endDateTime - startDateTime).TotalMilliseconds + " ms");
-                Console.WriteLine("RunQueryAutoConnection End");
-                return result;
-            }
-            catch (Exception exception)
-            {
-                Console.WriteLine("Error (Startup -> RunQueryAutoConnection)" + exception.Message);
-                return null;
-            }
-        }
-        public async Task<object> RunQuery(dynamic args)
-        {
-            try
-            {
-                Console.WriteLine("RunQuery Start");
-                var startDateTime = System.DateTime.Now;
-                Database.RunQueryStruct result = DatabaseConnectionChecker.RunQuery(args);
-                var endDateTime = System.DateTime.Now;
-                new GoogleAnalytics("RunQuery Time = " + (endDateTime - startDateTime).TotalMilliseconds + " ms");
-
-                
-                Console.WriteLine("RunQuery End");
-                return result;
-            }
-            catch (Exception exception)
-            {
-                Console.WriteLine("Error (Startup -> RunQuery)" + exception.Message);
-                return null;
-            }
         }
 
         /// <summary>
