@@ -7,7 +7,7 @@ CREATE TABLE ThreadMillCondition ([ID] INTEGER PRIMARY KEY, [HandOfCut] TEXT, [H
 CREATE TABLE Operation ([Key] INTEGER PRIMARY KEY, [Desc] TEXT);
 CREATE TABLE FeaOper1 ([ID] INTEGER PRIMARY KEY, [FeaOperID] INTEGER, [OperationID] INTEGER, [Units] INTEGER, [PositionToolat] INTEGER);
 CREATE TABLE DefPrmOpPrms ([ID] INTEGER PRIMARY KEY, [FeaOperID] INTEGER, [OperationID] INTEGER, [Unit] INTEGER, [PositionToolat] INTEGER);
-CREATE TABLE [Taps Feature Operation] ([ID] INTEGER PRIMARY KEY, [Operation ID] INTEGER, [Units] INTEGER, [PositionToolat] INTEGER);
+CREATE TABLE [Taps Feature Operation] ([ID] INTEGER PRIMARY KEY, [Operation ID] INTEGER, [Units] INTEGER);
 CREATE TABLE mshole ([ID] INTEGER PRIMARY KEY, [Units] INTEGER);
 CREATE TABLE MSHoleOper ([ID] INTEGER PRIMARY KEY, [MSHoleID] INTEGER, [OperationID] INTEGER, [PositionToolat] INTEGER);
 CREATE TABLE TurnToolTurretTools ([ID] INTEGER PRIMARY KEY, [CRIBID] INTEGER, [StnNo] INTEGER, [Sub_Station_Number] INTEGER, [SequenceID] INTEGER, [PrimaryOffset] INTEGER, [SecondaryOffset] INTEGER, [CompID] INTEGER, [ToolBlock_FilePath] TEXT, [toolblockid] INTEGER);

@@ -81,14 +81,14 @@ namespace techdb
 
                                   
                                 }
-                                else if (targetDatabaseType == DatabaseType.MSAccess)
+                                else if (targetDatabaseType == DatabaseType.SQLite)
                                 {
                                     Query = "Update " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  Upper(HandOfCut)=Upper('" + _HandofcutsEnumresults.value.Replace("'", "''") + "')";
                                 }
                                 else
                                 {
-                                    // Any non-SQL Server, non-Access database, including SQLite,
-                                    // falls into this UCASE form.
+                                    // Access, and any database that is neither SQL Server nor SQLite,
+                                    // falls into this UCASE form; SQLite has no UCASE.
                                     Query = "Update " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  UCASE(HandOfCut)=UCASE('" + _HandofcutsEnumresults.value.Replace("'", "''") + "')";
                                 }
 
@@ -122,7 +122,7 @@ namespace techdb
                         {
                             ThreadQuery = "UPDATE " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  HandOfCut=N'" + _HandofcutsEnumresults.value.Replace("'", "''") + "'";
                         }
-                        else if (targetDatabaseType == DatabaseType.MSAccess)
+                        else if (targetDatabaseType == DatabaseType.SQLite)
                         {
                             ThreadQuery = "Update " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  Upper(HandOfCut)=Upper('" + _HandofcutsEnumresults.value.Replace("'", "''") + "')";
                         }

@@ -78,7 +78,7 @@ namespace techdb
                         GetTableFields(_tableUpdate, connectionType, ref _targetConnection, ref fieldList);
                         using (var command = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, connectionType))
                         {
-                            command.Connection = _targetConnection;
+                            command.Connection = (dynamic)_targetConnection;
                             if (fieldList.Any(s => s.COLUMN_NAME.Equals("PositionToolat", StringComparison.OrdinalIgnoreCase)))
                             {
                                 #region Execute Update Sql Query

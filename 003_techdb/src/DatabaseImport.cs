@@ -106,7 +106,7 @@ namespace techdb
                         {
                                 // The command is bound to the target connection before any
                                 // statement runs on it.
-                                cOE.Connection = _targetConnection;
+                                cOE.Connection = (dynamic)_targetConnection;
 
                             // The update runs only when this table has a PositionToolat column.
                             // Tables without it are skipped silently and get no log line.
