@@ -19,6 +19,8 @@ namespace techdb
             string accessDriverName = string.Empty;
             Status status = null;
             try {
+                // UpdateDatabaseLink writes this description into the default link.
+                string description = IsPropertyExist(args, "finalsettingdescription") ? args.finalsettingdescription : string.Empty;
                 // The type strings compared here are also the ones saved with the link.
                 if (args.databaseType == "ms-access") {
                     if (args.filePath != null) {
@@ -32,6 +34,7 @@ namespace techdb
                             var db = new Dictionary<string, string>();
                             //Set required database configuration settings
                             db.Add("filePath", args.filePath);
+                            db.Add("finalsettingdescription", description);
                             // The version check runs before the link is saved, so a database whose
                             // version does not fit never replaces the current link; its failure
                             // status is returned unchanged.
@@ -67,6 +70,7 @@ namespace techdb
                         db.Add("userId", "");
                         db.Add("password", "");
                         db.Add("databaseName", args.databaseName);
+                        db.Add("finalsettingdescription", description);
                         status = ValidateDatabaseVersion(databaseSettings);
                         if (status.Code == StatusCode.SUCCESS) {
                             status = UpdateDatabaseLink(databaseSettings, "sql", db);
@@ -88,6 +92,7 @@ namespace techdb
                         db.Add("userId", args.userId);
                         db.Add("password", args.password);
                         db.Add("databaseName", args.databaseName);
+                        db.Add("finalsettingdescription", description);
                         status = ValidateDatabaseVersion(databaseSettings);
                         if (status.Code == StatusCode.SUCCESS) {
                             status = UpdateDatabaseLink(databaseSettings, "sql", db);
@@ -117,6 +122,7 @@ namespace techdb
                         string databaseSettings = Utils.GetSQLiteConnectionString(args.filePath);
                         //Set required database configuration settings
                         db.Add("filePath", args.filePath);
+                        db.Add("finalsettingdescription", description);
                         status = ValidateDatabaseVersion(databaseSettings);
                         if (status.Code == StatusCode.SUCCESS) {
                             status = UpdateDatabaseLink(databaseSettings, "sqlite", db);

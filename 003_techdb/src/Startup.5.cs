@@ -248,11 +248,11 @@ namespace techdb
             {
                 string jsonstring = System.IO.File.ReadAllText(@jsonPath);
                 dynamic d = JsonConvert.DeserializeObject(jsonstring);
-                // Every entry of "virtualmachines" is copied. This has the same layout and
-                // missing-key behaviour as the machines list.
+                // Every entry of "virtualmachines" is copied as an object the host can hand on. This
+                // has the same layout and missing-key behaviour as the machines list.
                 foreach (var item in d["virtualmachines"])
                 {
-                    list_virtual_machine_documentation.Add(item);
+                    list_virtual_machine_documentation.Add(item.ToObject<ExpandoObject>());
                 }
             }
             return list_virtual_machine_documentation;
