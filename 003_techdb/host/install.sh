@@ -1,5 +1,5 @@
 #!/bin/sh
-# Builds edge-js 26.1.0 for Mono into node_modules beside this script (recipe: NOTES.md, "The host").
+# Builds edge-js 26.1.0 for Mono into node_modules beside this script (see README.md, "Start").
 # Needs node, npm, python3, g++, make and mono-complete; skips when the build is already there.
 set -e
 cd "$(dirname "$0")"
