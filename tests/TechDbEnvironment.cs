@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Dynamic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.Win32;
 using techdb;
 using Xunit;
 
@@ -106,6 +108,48 @@ namespace Tests
             ResetStartup();
             SQLiteConnection.ClearAllPools();
             try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>An HKCU key as it was before the test: Dispose removes what the test made and puts its old values back.</summary>
+    internal sealed class SavedRegistryKey : IDisposable
+    {
+        private readonly string path;
+        private readonly string outermostMissing;
+        private readonly Dictionary<string, object> values;
+
+        public SavedRegistryKey(string path)
+        {
+            this.path = path;
+            using (var key = Registry.CurrentUser.OpenSubKey(path))
+                values = key?.GetValueNames().ToDictionary(n => n, n => key.GetValue(n));
+            string[] parts = path.Split('\\');
+            for (int i = 1; i <= parts.Length && outermostMissing == null; i++)
+                using (var key = Registry.CurrentUser.OpenSubKey(string.Join("\\", parts, 0, i)))
+                    if (key == null) outermostMissing = string.Join("\\", parts, 0, i);
+        }
+
+        public void Set(string name, string value)
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(path))
+                key.SetValue(name, value);
+        }
+
+        public string Get(string name)
+        {
+            using (var key = Registry.CurrentUser.OpenSubKey(path))
+                return (string)key?.GetValue(name);
+        }
+
+        public void Remove() => Registry.CurrentUser.DeleteSubKeyTree(path, false);
+
+        public void Dispose()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(outermostMissing ?? path, false);
+            if (values != null)
+                using (var key = Registry.CurrentUser.CreateSubKey(path))
+                    foreach (var value in values)
+                        key.SetValue(value.Key, value.Value);
         }
     }
 }
