@@ -34,6 +34,7 @@ namespace Tests
                 Assert.Equal(StatusCode.SUCCESS, status.Code);
                 Assert.Equal(2L, TechDbEnvironment.Scalar(env.DbPath, "SELECT COUNT(*) FROM TurnToolBlock WHERE ToolBlock_FilePath IN ('" + a + "', '" + b + "')"));
                 Assert.Equal(2L, TechDbEnvironment.Scalar(env.DbPath, "SELECT COUNT(*) FROM TurnToolBlock"));
+                Assert.Equal("old", TechDbEnvironment.Scalar(env.DbPath, "SELECT ToolBlock_FileName FROM TurnToolBlock_bkup"));
                 Assert.EndsWith("A", (string)TechDbEnvironment.Scalar(env.DbPath, "SELECT ToolBlock_FileName FROM TurnToolBlock WHERE ToolBlock_FilePath = '" + a + "'"));
                 Assert.Equal(TechDbEnvironment.Scalar(env.DbPath, "SELECT ID FROM TurnToolBlock WHERE ToolBlock_FilePath = '" + b + "'"),
                     TechDbEnvironment.Scalar(env.DbPath, "SELECT toolblockid FROM MTToolCrib WHERE ID = 1 AND ToolBlock_FilePath = '" + b + "'"));

@@ -72,7 +72,12 @@ namespace techdb
                     {
                         _connection.Open();
                         connectionType = Utils.IsSQLiteDatabase(ref _connection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
-                        
+
+                        using (_trasanction = _connection.BeginTransaction())
+                        {
+                            RefreshToolBlockFileTable(connectionType, ref _connection, ref _trasanction);
+                            _trasanction.Commit();
+                        }
                         RefreshAllToolBlockFile_new(connectionType, ref _connection, result_tbdinffileSchema);
 
                         Console.WriteLine("completed Tool Block file updation");
@@ -148,7 +153,7 @@ namespace techdb
 
                 using (command)
                 {
-                    command.Connection = _connection;
+                    command.Connection = (dynamic)_connection;
                     // The old backup is dropped first because both the SQLite CREATE TABLE AS and
                     // the SQL Server SELECT INTO fail when the target table already exists.
                     if (IsTablePresentInDB(ref _connection, ToolBlockTableName + "_bkup"))
@@ -169,7 +174,7 @@ namespace techdb
                     {
                         selectquery = "SELECT " + ToolBlockTableName + ".* INTO " + ToolBlockTableName + "_bkup" + " FROM " + ToolBlockTableName + "";
                     }
-                    command.Connection = _connection;
+                    command.Connection = (dynamic)_connection;
                     command.CommandText = selectquery;
                     command.ExecuteNonQuery();
                     Console.WriteLine("ToolBlockFileTableName_bkup table created");
