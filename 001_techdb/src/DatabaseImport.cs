@@ -139,7 +139,7 @@ namespace techdb
             HandofcutsEnumresults.Add(new HandofcutsEnum(28, "zh-tw", 2, "左手"));
         }
 
-        private List<string> GetTablesInDatabase(ref object _sourceConnection)
+        internal List<string> GetTablesInDatabase(ref object _sourceConnection)
         {
             List<string> tables = new List<string>();
 

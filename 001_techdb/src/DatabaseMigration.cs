@@ -141,9 +141,10 @@ namespace techdb
                 bool millTurnData = IsTrue(parameters, "Mill_TurnData");
                 bool edmData = IsTrue(parameters, "EDMData");
 
+                DatabaseImport databaseImport = new DatabaseImport();
                 List<TDBTables> tables = new List<TDBTables>();
-                List<string> targetTables = GetUserTables(ref targetConnection);
-                foreach (string table in GetUserTables(ref sourceConnection))
+                List<string> targetTables = databaseImport.GetTablesInDatabase(ref targetConnection);
+                foreach (string table in databaseImport.GetTablesInDatabase(ref sourceConnection))
                 {
                     if (table.Equals(VERSION_TABLE, StringComparison.OrdinalIgnoreCase) || !targetTables.Any(t => t.Equals(table, StringComparison.OrdinalIgnoreCase)))
                         continue;
@@ -158,7 +159,6 @@ namespace techdb
                 Console.WriteLine(tables.Count + " table(s) to import");
 
                 SetProgress(ImportType.CLEANING, 10);
-                DatabaseImport databaseImport = new DatabaseImport();
                 if (!databaseImport.DeleteTableRecords(ref sourceConnection, ref targetConnection, ref sourceTransaction, ref targetTransaction, ref tables))
                 {
                     throw new Exception("Unable to read the tables of the databases");
@@ -257,17 +257,6 @@ namespace techdb
                 }
             }
             return rows;
-        }
-
-        private List<string> GetUserTables(ref object connection)
-        {
-            List<string> tables = new List<string>();
-            DataTable schemaTable = ((dynamic)connection).GetSchema("Tables", new string[] { null, null, null, "Table" });
-            foreach (DataRow row in schemaTable.Rows)
-            {
-                tables.Add(row[2].ToString());
-            }
-            return tables;
         }
 
         private static void Rollback(object transaction)
