@@ -28,7 +28,7 @@ namespace Tests
             using (var env = new TechDbEnvironment())
             {
                 File.WriteAllText(Path.Combine(env.Folder, "database.config"),
-                    "<configuration><applicationSettings><setting databaseType=\"sqlite\"><filePath>" + env.DbPath + "</filePath></setting></applicationSettings></configuration>");
+                    "<configuration><applicationSettings><setting databaseType=\"sqlite\"><filePath>" + Path.GetFileName(env.DbPath) + "</filePath></setting></applicationSettings></configuration>");
                 File.WriteAllText(Path.Combine(env.Folder, "MicroEstimatingMaterials.meb"), "mes");
                 string exe = Path.Combine(TechDbEnvironment.DllFolder, "DatabasebackupApp.exe");
 
@@ -43,7 +43,7 @@ namespace Tests
 
         private static void RunBackup(string exe, string arguments)
         {
-            using (var process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false }))
+            using (var process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false, Environment = { ["MONO_IOMAP"] = "all" } }))
                 process.WaitForExit();
         }
     }
