@@ -29,11 +29,12 @@ namespace techdb
                 {
                     if (_dbdataReader.HasRows)
                     {
-                        // The aggregate gives back a single row, so the loop assigns once.
-                        // Convert.ToInt16 limits IDs to the Int16 range; a larger ID throws and
-                        // lands in the catch below.
+                        // The aggregate gives back a single row, so the loop assigns once; an
+                        // empty table gives NULL and keeps the default 1. Convert.ToInt16 limits
+                        // IDs to the Int16 range; a larger ID throws and lands in the catch below.
                         while (_dbdataReader.Read())
-                            MinGuidebushingSMD = Convert.ToInt16(_dbdataReader.GetValue(0));
+                            if (!_dbdataReader.IsDBNull(0))
+                                MinGuidebushingSMD = Convert.ToInt16(_dbdataReader.GetValue(0));
                     }
                 }
 
@@ -45,7 +46,8 @@ namespace techdb
                     if (_dbdataReader.HasRows)
                     {
                         while (_dbdataReader.Read())
-                            MinGuidebushingHMD = Convert.ToInt16(_dbdataReader.GetValue(0));
+                            if (!_dbdataReader.IsDBNull(0))
+                                MinGuidebushingHMD = Convert.ToInt16(_dbdataReader.GetValue(0));
                     }
                 }
 

@@ -87,7 +87,7 @@ namespace techdb
                                 AddLogs(nRecordsUpdated + " row(s) updated for Metric PositionToolat parameter in " + _tableUpdate);
 
                                 command.CommandText = _metricSql;
-                                nRecordsUpdated += command.ExecuteNonQuery();
+                                nRecordsUpdated = command.ExecuteNonQuery();
                                 AddLogs(nRecordsUpdated + " row(s) updated for Inch PositionToolat parameter in " + _tableUpdate);
                                 #endregion
                             }

@@ -72,11 +72,9 @@ namespace techdb
                                     else
                                     {
                                         Console.WriteLine(table._TableName + " table is not available in target database");
+                                        recordCount = 0;
                                     }
 
-                                    // When the target lacks the table, recordCount still holds the
-                                    // source count. The log then reports those rows as deleted
-                                    // even though nothing was removed.
                                     AddLogs(recordCount.ToString() + " record(s) deleted from " + table._TableName);
                                 }
                             }
@@ -143,9 +141,9 @@ namespace techdb
         {
             List<string> tables = new List<string>();
 
-            // The fourth restriction keeps only entries whose type is "Table", so views are not
-            // listed.
-            string[] restrictions = new string[4] { null, null, null, "Table" };
+            // The fourth restriction keeps only entries whose type is "TABLE", so views are not
+            // listed. SQLite matches it in any letter case; OLE DB providers give "TABLE".
+            string[] restrictions = new string[4] { null, null, null, "TABLE" };
 
             DataTable schemaTable = null;
 
