@@ -38,13 +38,21 @@ namespace Tests
 
                 RunBackup(exe, env.Folder + " 0 1");
                 Assert.Equal("mes", File.ReadAllText(Path.Combine(env.Folder, "Backup", "MicroEstimatingMaterials.meb")));
+
+                // A file named Backup stands where the folder would go: the failure is logged, not thrown.
+                Directory.Delete(Path.Combine(env.Folder, "Backup"), true);
+                File.WriteAllText(Path.Combine(env.Folder, "Backup"), "");
+                Assert.Equal(0, RunBackup(exe, env.Folder));
             }
         }
 
-        private static void RunBackup(string exe, string arguments)
+        private static int RunBackup(string exe, string arguments)
         {
             using (var process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false, Environment = { ["MONO_IOMAP"] = "all" } }))
+            {
                 process.WaitForExit();
+                return process.ExitCode;
+            }
         }
     }
 }

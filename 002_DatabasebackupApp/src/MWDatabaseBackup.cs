@@ -176,15 +176,21 @@ namespace DatabasebackupApp
 
 
         /// <summary>
-        /// CreateDirectory throws if the folder cannot be made, and that exception is not caught
-        /// here.
+        /// A folder that cannot be made is logged; the copy into it then fails and is logged too.
         /// </summary>
         private string CreateBackupFolder(string strDatabaseDir)
         {
             string strDirPath = Path.Combine(strDatabaseDir, BACKUP_STRING);
             if (!Directory.Exists(strDirPath))
             {
-                Directory.CreateDirectory(strDirPath);
+                try
+                {
+                    Directory.CreateDirectory(strDirPath);
+                }
+                catch (Exception)
+                {
+                    Log("CreateDirectory: Fail - " + strDirPath);
+                }
             }
             return strDirPath;
         }
@@ -233,9 +239,7 @@ namespace DatabasebackupApp
                     return "";
                 }
 
-                // InnerXml keeps entities such as &amp; unescaped, so the path is used as raw
-                // markup text.
-                strDatabasePath = filePathNode.InnerXml;
+                strDatabasePath = filePathNode.InnerText;
             }
             catch (Exception)
             {
