@@ -37,7 +37,17 @@ namespace Tests
                 Status added = Run(App.ValidateAddDBConnection(Args(new
                 { DataAccessKind = "drarezodb", databaseType = "sqlite", filePath = third, Default = "False", finalsettingdescription = "Third" })));
                 Status missing = Start(env.Folder + "/none.db");
+                Status server = Run(App.ValidateAddDBConnection(Args(new
+                { DataAccessKind = "server", databaseType = "sql", serverID = "srv1", authenticationMode = "sql", userId = "u1", password = "Secret-4711", databaseName = "TechDB", Default = "False", finalsettingdescription = "Server" })));
+                Status unknown = Run(App.ValidateAddDBConnection(Args(new { DataAccessKind = "server", databaseType = "oracle", Default = "True", finalsettingdescription = "X" })));
+                JToken listed = JArray.Parse(Call<string>(App.GetConfigDBList(Args(new { })))).Single(l => (string)l["databasetype"] == "sql");
 
+                Assert.Equal(StatusCode.SUCCESS, server.Code);
+                Assert.Equal("srv1", (string)listed["servername"]);
+                Assert.DoesNotContain("Secret-4711", Config);
+                Assert.NotEqual("Secret-4711", (string)listed["passwoard"]);
+                Assert.Contains(";Password=Secret-4711;", Utils.GetSQLServerConnectionString(new Dictionary<string, string> { ["password"] = (string)listed["passwoard"] }));
+                Assert.Equal("sInvalidDatabaseType", unknown.Message);
                 Assert.Equal("sAddMessage", started.Message);
                 Assert.Equal("False", (string)Link(other).Attribute("Default"));
                 Assert.Equal(StatusCode.SUCCESS, added.Code);
@@ -99,6 +109,7 @@ namespace Tests
                 string other = env.MakeDatabase("other.db"), third = env.MakeDatabase("third.db");
                 Start(other);
                 Start(third);
+                env.WriteConfigText(Config.Replace("<applicationSettings>", "<applicationSettings><!-- links -->"));
 
                 Status removed = Run(App.removeDB(Args(new { databaseType = "sqlite", filePath = other })));
                 Status removedToo = Run(App.RemoveDatabase(Args(new { databasetype = "sqlite", filepath = third, status = false })));

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Win32;
 
 namespace techdb
@@ -45,7 +47,35 @@ namespace techdb
             {
                 return connectionString + "Integrated Security=SSPI;";
             }
-            return connectionString + "User ID=" + Read("userId") + ";Password=" + Read("password") + ";";
+            return connectionString + "User ID=" + Read("userId") + ";Password=" + UnprotectSecret(Read("password")) + ";";
+        }
+
+        /// <summary>
+        /// A password, or a connection string that holds one, is kept in database.config encrypted
+        /// for the current user (DPAPI) as Base64; protecting a protected value keeps one layer.
+        /// </summary>
+        public static string ProtectSecret(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+                return value;
+            byte[] plain = Encoding.UTF8.GetBytes(UnprotectSecret(value));
+            return Convert.ToBase64String(ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser));
+        }
+
+        /// <summary>
+        /// Text that does not decrypt, such as a value stored before it was protected, is given
+        /// back as it is.
+        /// </summary>
+        public static string UnprotectSecret(string value)
+        {
+            try
+            {
+                return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser));
+            }
+            catch (Exception)
+            {
+                return value;
+            }
         }
 
         public static DatabaseType GetDatabaseType(string connectionString)

@@ -117,7 +117,7 @@ namespace techdb
                                 AddLogs(count.ToString() + " row(s) updated for Metric PositionToolat parameter in " + table);
 
                                 cOE.CommandText = unit2Query;
-                                count += cOE.ExecuteNonQuery();
+                                count = cOE.ExecuteNonQuery();
                                 AddLogs(count.ToString() + " row(s) updated for Inch PositionToolat parameter in " + table);
 
                             }

@@ -233,8 +233,10 @@ namespace techdb
                         {
                             Console.WriteLine("Deleting backup[" + srcTableName + "_bkup] table...");
                             ddl = @"DROP TABLE [" + srcTableName + "_bkup] ";
-                            var DBCommand = ConnectionFactory.GetDbCommand(ref _connection, ref Transaction, connectionType, ddl);
-                            DBCommand.ExecuteNonQuery();
+                            using (var DBCommand = ConnectionFactory.GetDbCommand(ref _connection, ref Transaction, connectionType, ddl))
+                            {
+                                DBCommand.ExecuteNonQuery();
+                            }
                             Console.WriteLine("backup[" + srcTableName + "_bkup] table deleted");
                         }
                         Transaction.Commit();

@@ -377,7 +377,7 @@ namespace techdb
                 }
                 Status status = new Status(StatusCode.FAILED, "sConnectionKeysMissing");
                 // Only "drarezodb" is checked for an existing file before the link is added.
-                // Every other kind is passed on with an empty databaseType, and AddDatabaseLink
+                // Every other kind is passed on with its databaseType, and AddDatabaseLink
                 // appends an element only for "ms-access", "sql" or "sqlite".
                 if (_params["DataAccessKind"] == "drarezodb")
                 {
@@ -394,7 +394,7 @@ namespace techdb
                 }
                 else
                 {
-                    status = AddDatabaseLink("", "", _params);
+                    status = AddDatabaseLink("", _params["databaseType"], _params);
                 }
                
                 return status;
@@ -409,7 +409,8 @@ namespace techdb
         /// Adds a setting element under applicationSettings. When the new entry is the default,
         /// every existing entry is first set to Default="False". The databaseType parameter chooses
         /// which child elements are written, while the attribute value comes from
-        /// _params["databaseType"].
+        /// _params["databaseType"]; a type other than "ms-access", "sql" or "sqlite" changes
+        /// nothing and fails.
         /// </summary>
         private Status AddDatabaseLink(string connectionString, string databaseType, Dictionary<string, string> _params)
         {
@@ -502,7 +503,7 @@ namespace techdb
 
                             authenticationMode.InnerText = _params["authenticationMode"];
                             userId.InnerText = _params["userId"];
-                            password.InnerText = _params["password"];
+                            password.InnerText = Utils.ProtectSecret(_params["password"]);
                             databaseName.InnerText = _params["databaseName"];
 
                             setting.AppendChild(serverID);
@@ -531,6 +532,10 @@ namespace techdb
                             setting.AppendChild(finalDescription);
 
                             node.AppendChild(setting);
+                        }
+                        else
+                        {
+                            return new Status(StatusCode.FAILED, "sInvalidDatabaseType");
                         }
                     }
 
@@ -569,17 +574,11 @@ namespace techdb
                     XmlNode node = root.SelectSingleNode("applicationSettings");
                     if (node != null)
                     {
-                        int mycount = 0;
                         XmlNodeList settings = node.SelectNodes("setting");
                         if (settings != null)
                         {
                             for (int i = 0; i < settings.Count; i++)
                             {
-                                // mycount counts every setting, so ChildNodes[mycount - 1] is the
-                                // same element as settings[i] only while applicationSettings holds
-                                // nothing but setting elements. A comment or other child node in
-                                // that list would move the index and remove the wrong entry.
-                                mycount++;
                                 XmlAttributeCollection attribs = settings[i].Attributes;
 
                                 foreach (XmlAttribute attrib in attribs)
@@ -602,7 +601,7 @@ namespace techdb
                                             }
                                             if (path.InnerText == _params["filePath"])
                                             {
-                                                node.RemoveChild(node.ChildNodes[mycount - 1]);
+                                                node.RemoveChild(settings[i]);
                                                 doc.Save(configFilePath);
                                                 // This break leaves only the attribute loop, so the
                                                 // outer loop goes on over later settings in the list
@@ -651,7 +650,7 @@ namespace techdb
                                             }
                                             if (servername == _params["serverID"] && dbname == _params["databaseName"] && userid == _params["userId"] )
                                             {
-                                                node.RemoveChild(node.ChildNodes[mycount - 1]);
+                                                node.RemoveChild(settings[i]);
                                                 doc.Save(configFilePath);
                                                 break;
                                             }

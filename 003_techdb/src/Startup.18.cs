@@ -33,9 +33,7 @@ namespace techdb
                 configSettings.Add("turnEnablePinchIDValue", "0");
                 configSettings.Add("turnEnablePinchGrooveValue", "0");
                 configSettings.Add("turnEnablePinchCutoffValue", "0");
-                // This key path has a doubled backslash before Debug and no version segment,
-                // unlike the other Debug lookups below.
-                configSettings.Add("spindleDirectionAsPerHandOfCut", getRegistryValue("Software\\SolidWorks\\SOLIDWORKS CAM\\\\Debug", "SpindleDirectionAsPerHandOfCut"));
+                configSettings.Add("spindleDirectionAsPerHandOfCut", getRegistryValue("Software\\SolidWorks\\SOLIDWORKS CAM\\2026\\Debug", "SpindleDirectionAsPerHandOfCut"));
 
                 configSettings.Add("toolingPath", getRegistryValue("Software\\SolidWorks\\SOLIDWORKS CAM\\2026", "CWDataPath"));
                 configSettings.Add("turnPrimeTurnSupport", "0");

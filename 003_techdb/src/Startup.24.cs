@@ -88,7 +88,7 @@ namespace techdb
                         //Set required database configuration settings
                         db.Add("serverID", args.serverID);
                         db.Add("authenticationMode", "sql");
-                        // The password is stored in the saved settings as given.
+                        // UpdateDatabaseLink stores the password encrypted.
                         db.Add("userId", args.userId);
                         db.Add("password", args.password);
                         db.Add("databaseName", args.databaseName);

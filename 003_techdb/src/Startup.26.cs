@@ -83,7 +83,7 @@ namespace techdb
                 string databaseType = list["databaseType"].Trim().ToLower();
 
                 //SQLite
-                if (databaseType == "sqlite" && list["filePath"] != null)
+                if (databaseType == "sqlite")
                 {
                     // Only the file's existence is checked here. Whether it opens as a database is
                     // left to the version check.
@@ -133,13 +133,13 @@ namespace techdb
                         return protocolStatus;
                     }
 
-                    // Reached only when the version check returns a code other than SUCCESS or
-                    // FAILED. Nothing is added, yet the caller sees success.
-                    return new Status(StatusCode.SUCCESS, "success");
+                    // Any other code from the version check adds nothing and is reported as FAILED
+                    // with its message kept.
+                    return new Status(StatusCode.FAILED, protocolStatus.Message);
                 }
 
                 //Microsoft Access
-                if (databaseType == "ms-access" && list["filePath"] != null)
+                if (databaseType == "ms-access")
                 {
                     if (!System.IO.File.Exists(list["filePath"]))
                     {
@@ -178,7 +178,7 @@ namespace techdb
                             return protocolStatus;
                         }
 
-                        return new Status(StatusCode.SUCCESS, "success");
+                        return new Status(StatusCode.FAILED, protocolStatus.Message);
                     }
 
                     return new Status(StatusCode.FAILED, "No ms-access driver found.");
@@ -210,7 +210,7 @@ namespace techdb
                         return protocolStatus;
                     }
 
-                    return new Status(StatusCode.SUCCESS, "success");
+                    return new Status(StatusCode.FAILED, protocolStatus.Message);
                 }
 
                 return new Status(StatusCode.FAILED, "sInvalidDatabaseType");

@@ -27,7 +27,7 @@ namespace techdb
                     // Convert.ToBoolean throws on text other than "true" or "false" in any case.
                     // The catch below turns that into COMMON_ERROR.
                     databaseInfo.Add("Default", Convert.ToBoolean(args.status).ToString());
-                    databaseInfo.Add("databaseType", args.databasetype);
+                    databaseInfo.Add("databaseType", args.databasetype.Trim().ToLower());
                 }
                 else if (args.databasetype.Trim().ToLower() == "sql")
                 {
@@ -37,16 +37,13 @@ namespace techdb
                     databaseInfo.Add("password", args.passwoard);
                     databaseInfo.Add("databaseName", args.dbname);
                     databaseInfo.Add("Default", Convert.ToBoolean(args.status).ToString());
-                    databaseInfo.Add("databaseType", args.databasetype);
+                    databaseInfo.Add("databaseType", args.databasetype.Trim().ToLower());
                 }
                 else
                 {
                     return new Status(StatusCode.FAILED, "sInvalidDatabaseType");
                 }
 
-                // This compares the raw stored type, while the first check trimmed and lowercased
-                // it. A value such as "SQLite" passes the first check but fails here and returns
-                // sInvalidDatabaseType.
                 if (databaseInfo["databaseType"] == "sqlite" || databaseInfo["databaseType"] == "ms-access")
                 {
                     // A missing file path is stored as null and stops here, before removal is

@@ -8,7 +8,7 @@ namespace techdb
     public partial class Startup
     {
         #region Public Methods
-        public Task ReplaceDatabaseAsync(dynamic args)
+        public Task<Status> ReplaceDatabaseAsync(dynamic args)
         {
             return Task.Run(() =>
             {

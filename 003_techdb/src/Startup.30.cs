@@ -31,7 +31,7 @@ namespace techdb
                     // A null status gives False, while text that is not a boolean throws
                     // FormatException and is reported as COMMON_ERROR.
                     dbProperties.Add("Default", Convert.ToBoolean(args.status).ToString());
-                    dbProperties.Add("databaseType", (string) args.databasetype);
+                    dbProperties.Add("databaseType", ((string) args.databasetype).Trim().ToLower());
                     dbProperties.Add("finalsettingdescription", (string)args.finalsettingdescription);
                 }
                 else if (((string) args.databasetype).Trim().ToLower() == "sql")
@@ -42,7 +42,7 @@ namespace techdb
                     dbProperties.Add("password", (string) args.passwoard);
                     dbProperties.Add("databaseName", (string) args.dbname);
                     dbProperties.Add("Default", Convert.ToBoolean(args.status).ToString());
-                    dbProperties.Add("databaseType", (string) args.databasetype);
+                    dbProperties.Add("databaseType", ((string) args.databasetype).Trim().ToLower());
                     dbProperties.Add("finalsettingdescription", (string)args.finalsettingdescription);
                 } 
                 else
@@ -50,8 +50,6 @@ namespace techdb
                     return status = new Status(StatusCode.FAILED, "sInvalidDatabaseType");
                 }
 
-                // Unlike the branch above, this compares the stored value exactly. A type such as
-                // " SQLite " passes the first check but is rejected at the end.
                 if (dbProperties["databaseType"] == "sqlite" || dbProperties["databaseType"] == "ms-access")
                 {
                     // A null file path skips saving and falls through to the invalid-type failure.

@@ -25,14 +25,14 @@ namespace techdb
                     // Convert.ToBoolean accepts only "True"/"False" strings or convertible values.
                     // Input like "yes" throws and reaches the catch.
                     return_value.Add("Default", Convert.ToBoolean(args.status).ToString());
-                    return_value.Add("databaseType", args.databasetype);
+                    return_value.Add("databaseType", args.databasetype.Trim().ToLower());
                     return_value.Add("finalsettingdescription", args.finalsettingdescription);
                 }
                 else if (((string)args.databasetype.Trim().ToLower()) == "ms-access")
                 {
                     return_value.Add("filePath", args.filepath); // no password stored in this case
                     return_value.Add("Default", Convert.ToBoolean(args.status).ToString());
-                    return_value.Add("databaseType", args.databasetype);
+                    return_value.Add("databaseType", args.databasetype.Trim().ToLower());
                     return_value.Add("finalsettingdescription", args.finalsettingdescription);
                 }
                 else if (((string)args.databasetype.Trim().ToLower()) == "sql")
@@ -43,22 +43,28 @@ namespace techdb
                     return_value.Add("password", args.passwoard);          // Provide the password when using SQL server Authetication
                     return_value.Add("databaseName", args.dbname);         // Identify the database name 
                     return_value.Add("Default", Convert.ToBoolean(args.status).ToString());
-                    return_value.Add("databaseType", args.databasetype);
+                    return_value.Add("databaseType", args.databasetype.Trim().ToLower());
                     return_value.Add("finalsettingdescription", args.finalsettingdescription);
                 }
                 else
                 {
                     return new Status(StatusCode.FAILED, "sInvalidDatabaseType");
                 }
-                // This compares the stored databaseType exactly as given, without trimming or
-                // lowercasing. Input like " SQLite" passes the branch above but lands in the else
-                // here. The "sql" branch always ends there as well.
                 if ((return_value["databaseType"] == "sqlite" || return_value["databaseType"] == "ms-access") && (return_value["filePath"] != null))
                 {
                     // File.Exists returns false instead of throwing for empty or malformed paths,
                     // so those report sDatabaseFileDoesNotExist. A relative path resolves against
                     // the process working directory.
                     return (File.Exists(return_value["filePath"])) ? new Status(StatusCode.SUCCESS, "sDatabaseFileDoesExist") : new Status(StatusCode.FAILED, "sDatabaseFileDoesNotExist");
+                }
+                else if (return_value["databaseType"] == "sql")
+                {
+                    // The server's database is opened with the given login; a failure to open it
+                    // ends in the catch below with its message.
+                    using (new Database.SQLServer(Utils.GetSQLServerConnectionString(return_value)))
+                    {
+                        return new Status(StatusCode.SUCCESS, "Valid Connection");
+                    }
                 }
                 else
                 {

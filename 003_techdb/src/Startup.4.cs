@@ -53,9 +53,11 @@ namespace techdb
 
             try
             {
-                sr = new StreamReader(filePath);
-
-                string line = sr.ReadToEnd();
+                string line;
+                using (sr = new StreamReader(filePath))
+                {
+                    line = sr.ReadToEnd();
+                }
 
                 var connectionFactory = new ConnectionFactory();
                 dynamic connection = connectionFactory.GetConnection(GetConnectionString());
@@ -71,9 +73,6 @@ namespace techdb
                         tran.Commit();
                     }
                 }
-
-                sr.Close();
-
             }
             catch (Exception e)
             {
@@ -128,9 +127,11 @@ namespace techdb
             }
             else if (parameters["databaseType"] == "sql")
             {
-                string database = "";
+                string database = GetConnectionString();
 
-                string backUpFilePath = @"D:\CWTempSQL.bak";
+                // The server writes the file; the path is this machine's temporary folder, so a
+                // server on this machine puts it where the caller reports and deletes it.
+                string backUpFilePath = GenerateUniqueFileName(Path.Combine(Path.GetTempPath(), "CWTempSQL.bak"));
 
                 var connectionFactory = new ConnectionFactory();
 
@@ -143,19 +144,17 @@ namespace techdb
                     {
                         connection.Open();
 
-                        using (transaction = connection.BeginTransaction())
-                        {
-                            string sql = string.Format("BACKUP DATABASE [{0}] TO DISK='{1}'", parameters["databaseName"].Trim().Replace("]", "]]"), backUpFilePath);
+                        // SQL Server refuses BACKUP inside a transaction, so the command runs
+                        // without one.
+                        string sql = string.Format("BACKUP DATABASE [{0}] TO DISK='{1}'", parameters["databaseName"].Trim().Replace("]", "]]"), backUpFilePath.Replace("'", "''"));
 
-                            ConnectionType connectionType = Utils.IsSQLiteDatabase(ref connection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
-                            using (var cmd = ConnectionFactory.GetDbCommand(ref connection, ref transaction, connectionType, sql))
-                            {
-                                connection.Open();
-                                cmd.ExecuteNonQuery();
-                            }
-                            transaction.Commit();
+                        ConnectionType connectionType = Utils.IsSQLiteDatabase(ref connection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
+                        using (var cmd = ConnectionFactory.GetDbCommand(ref connection, ref transaction, connectionType, sql))
+                        {
+                            cmd.ExecuteNonQuery();
                         }
                     }
+                    backupFilePath = backUpFilePath;
                     return true;
                 }
                 catch (Exception e)
@@ -252,7 +251,7 @@ namespace techdb
 
                                         if (valueNode is object)
                                         {
-                                            outParams["connectionString"] = valueNode.InnerText;
+                                            outParams["connectionString"] = Utils.UnprotectSecret(valueNode.InnerText);
                                         }
                                     }
                                 }

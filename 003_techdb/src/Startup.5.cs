@@ -50,7 +50,8 @@ namespace techdb
                                 // Only the name attribute with the value "connectionstring"
                                 // (compared case-insensitively) is rewritten here. All of its
                                 // children are replaced by a single value element that holds the
-                                // new connection string.
+                                // new connection string, encrypted for sql, whose string holds the
+                                // password.
                                 if (attr.Name.ToLower().Equals("name") == true && attr.Value.ToLower().Equals("connectionstring") == true)
                                 {
                                     XmlNode child = childnode.FirstChild;
@@ -64,7 +65,7 @@ namespace techdb
                                         child = childnode.FirstChild;
                                     }
                                     var value = config_XmlDoc.CreateElement("value");
-                                    value.InnerText = connectionString;
+                                    value.InnerText = databaseType == "sql" ? Utils.ProtectSecret(connectionString) : connectionString;
                                     childnode.AppendChild(value);
                                     config_XmlDoc.Save(configFilePath);
                                     Switchstatus = true;
@@ -150,7 +151,7 @@ namespace techdb
                                             serverID.InnerText = _params["serverID"];
                                             authenticationMode.InnerText = _params["authenticationMode"];
                                             userId.InnerText = _params["userId"];
-                                            password.InnerText = _params["password"];
+                                            password.InnerText = Utils.ProtectSecret(_params["password"]);
                                             databaseName.InnerText = _params["databaseName"];
 
                                             childnode.AppendChild(serverID);

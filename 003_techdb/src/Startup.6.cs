@@ -118,13 +118,8 @@ namespace techdb
                     // Record numbers start at 1, following the order Directory.GetFiles returns.
                     i = index + 1;
                     blockpath = files[index].ToString().Trim();
-                    // Files whose extension matches the pattern in another case keep the block
-                    // name from the previous file, because blockname is not reset per file.
                     if (blockpath.Contains(".tbdinf"))
                     {
-                        // The length is one short of the text after the last backslash. For
-                        // "C:\\vm\\a.tbdinf" that is "a.tbdin", so the lowercase replace no longer
-                        // matches and the shortened name is kept.
                         blockname = (blockpath.Substring((blockpath.LastIndexOf('\\') + 1), ((blockpath.Length - 1) - blockpath.LastIndexOf('\\'))
                          ).Replace(".tbdinf", "")).Trim().ToString();
                     }
@@ -132,6 +127,11 @@ namespace techdb
                     {
                         blockname = (blockpath.Substring((blockpath.LastIndexOf('\\') + 1), ((blockpath.Length - 1) - blockpath.LastIndexOf('\\'))
                         ).Replace(".TBDINF", "")).Trim().ToString();
+                    }
+                    else
+                    {
+                        // The extension in any other letter case, which the file search matches too.
+                        blockname = Path.GetFileNameWithoutExtension(blockpath.Substring(blockpath.LastIndexOf('\\') + 1)).Trim();
                     }
 
                     displayablename = "TBDINF";

@@ -24,20 +24,18 @@ namespace techdb
                     command.ExecuteNonQuery();
                     Console.WriteLine($"{tableName}_bkup table deleted");
                 }
-                else
-                {
-                    Console.WriteLine($"Creating {tableName}_bkup table...");
-                    // SQLite has no SELECT ... INTO, so it copies the table with CREATE TABLE ...
-                    // AS SELECT, while other providers use SELECT INTO.
-                    query = (connectionType == ConnectionType.SQLiteType)
-                        ? $"CREATE TABLE {tableName}_bkup as SELECT * FROM {tableName}"
-                        : $"SELECT {tableName}.*INTO {tableName}_bkup FROM {tableName}";
 
-                    command.Connection = _connection;
-                    command.CommandText = query;
-                    command.ExecuteNonQuery();
-                    Console.WriteLine($"{tableName}_bkup table created");
-                }
+                Console.WriteLine($"Creating {tableName}_bkup table...");
+                // SQLite has no SELECT ... INTO, so it copies the table with CREATE TABLE ...
+                // AS SELECT, while other providers use SELECT INTO.
+                query = (connectionType == ConnectionType.SQLiteType)
+                    ? $"CREATE TABLE {tableName}_bkup as SELECT * FROM {tableName}"
+                    : $"SELECT {tableName}.*INTO {tableName}_bkup FROM {tableName}";
+
+                command.Connection = _connection;
+                command.CommandText = query;
+                command.ExecuteNonQuery();
+                Console.WriteLine($"{tableName}_bkup table created");
                 // Delete data from mes materials
                 Console.WriteLine($"Deleting {tableName} table records...");
                 // The rows are cleared only after the backup step, so the old Default and
@@ -115,8 +113,10 @@ namespace techdb
             {
                 Console.WriteLine("Deleting backup[MESMaterials_bkup] table...");
                 query = $"DROP TABLE [{tableName}_bkup] ";
-                dynamic bkcommand = ConnectionFactory.GetDbCommand(ref _connection, ref _trasanction, connectionType, query);
-                bkcommand.ExecuteNonQuery();
+                using (dynamic bkcommand = ConnectionFactory.GetDbCommand(ref _connection, ref _trasanction, connectionType, query))
+                {
+                    bkcommand.ExecuteNonQuery();
+                }
                 Console.WriteLine("backup[MESMaterials_bkup] table deleted");
             }
         }

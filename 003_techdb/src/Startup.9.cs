@@ -90,7 +90,7 @@ namespace techdb
         {
             List<string> lstAllTablesName = new List<string>();
 
-            string[] restrictions = new string[] { null, null, null, "Table" };
+            string[] restrictions = new string[] { null, null, null, "TABLE" };
             // Restriction slots are catalog, schema, table name, table type; only the fourth is
             // set, so every user table is returned and filtered here instead.
             DataTable result = ((dynamic)_Connection).GetSchema("Tables", restrictions);

@@ -58,9 +58,8 @@ namespace techdb
                 // it.
                 string sDatabaseType = dictParameters["databaseType"].Trim().ToLower();
 
-                // A null path skips this branch and falls through to the final else, which reports
-                // an invalid type rather than a missing file.
-                if (sDatabaseType == "sqlite" && dictParameters["filePath"] != null)
+                // A null path is reported as a missing file.
+                if (sDatabaseType == "sqlite")
                 {
                     if (System.IO.File.Exists(dictParameters["filePath"]))
                     {
@@ -96,12 +95,12 @@ namespace techdb
                         {
                             // A version check that reports FAILED is passed on unchanged. Any
                             // other non-success code falls to the next branch and is reported as
-                            // success without the link being saved.
+                            // FAILED with its message kept.
                             return objStatus;
                         }
                         else
                         {
-                            return new Status(StatusCode.SUCCESS, "success");
+                            return new Status(StatusCode.FAILED, objStatus.Message);
                         }
                     }
                     else
@@ -109,7 +108,7 @@ namespace techdb
                         return new Status(StatusCode.FAILED, "sDatabaseFileDoesNotExist");
                     }
                 }
-                else if (sDatabaseType == "ms-access" && dictParameters["filePath"] != null)
+                else if (sDatabaseType == "ms-access")
                 {
                     if (System.IO.File.Exists(dictParameters["filePath"]))
                     {
@@ -153,7 +152,7 @@ namespace techdb
                             }
                             else
                             {
-                                return new Status(StatusCode.SUCCESS, "success");
+                                return new Status(StatusCode.FAILED, objStatus.Message);
                             }
                         }
                         else
@@ -199,7 +198,7 @@ namespace techdb
                     }
                     else
                     {
-                        return new Status(StatusCode.SUCCESS, "success");
+                        return new Status(StatusCode.FAILED, objStatus.Message);
                     }
                 }
                 else

@@ -11,17 +11,13 @@ namespace techdb
 
         public static double ConvertMMToMeters(double dValue)
         {
-            double dMetToInch = 0.0254;
-            double dMetToFeet = dMetToInch / 12;
-
-            return dValue * dMetToFeet / 3.25;
+            return dValue / 1000;
         }
 
         public static double ConvertInchesToMeters(double dValue)
         {
             double dMetToInch = 0.0254;
-            double dMetToFeet = dMetToInch / 12;
-            return dValue * dMetToFeet;
+            return dValue * dMetToInch;
         }
 
         /// <summary>

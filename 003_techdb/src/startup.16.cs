@@ -55,9 +55,10 @@ namespace techdb
 			{
 				Console.WriteLine(ep.Message);
 				status.Message = ep.Message;
+				status.Code = StatusCode.FAILED;
+				return status;
 			}
-			// Reached when no rows were returned or on error. The code keeps the default from new
-			// Status(), and after an error records may hold names read before it.
+			// Reached when no rows were returned; the code keeps the default from new Status().
 			return new Status(status.Code, JsonConvert.SerializeObject(records));
 		}
 	}

@@ -230,7 +230,7 @@ namespace techdb
                                             // When several settings match, the last one in
                                             // document order wins because the loop does not stop
                                             // at the first hit.
-                                            connectionString = connectionStringNode.InnerText;
+                                            connectionString = Utils.UnprotectSecret(connectionStringNode.InnerText);
                                         }
                                     }
                                 }
@@ -374,7 +374,7 @@ namespace techdb
                         using (RegistryKey LocalMachine_CWSW_RegKey = Registry.LocalMachine.OpenSubKey(HKCU_Path.ToString()))
                         {
                             if (LocalMachine_CWSW_RegKey != null)
-                                keyValue = (string)LocalMachine_CWSW_RegKey.GetValue(keyName.ToString());
+                                keyValue = LocalMachine_CWSW_RegKey.GetValue(keyName.ToString());
                             else
                                 keyValue = 0;
                         }
