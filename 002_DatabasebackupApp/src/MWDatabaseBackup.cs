@@ -16,7 +16,7 @@ namespace DatabasebackupApp
     /// </summary>
     class MWDatabaseBackup
     {
-        string m_strConfigFilePath = "";
+        string m_strConfigFolderPath = "";
         bool m_bLoging = false;
 
         static XmlDocument m_xDoc = null;
@@ -31,9 +31,9 @@ namespace DatabasebackupApp
 
         const string MES64_FILE_NAME = "MicroEstimatingMaterials.meb";
 
-        public MWDatabaseBackup(string strConfigFilePath, bool bLoging, eBackupOption eBackupOptionVar)
+        public MWDatabaseBackup(string strConfigFolderPath, bool bLoging, eBackupOption eBackupOptionVar)
         {
-            m_strConfigFilePath = strConfigFilePath;
+            m_strConfigFolderPath = strConfigFolderPath;
             m_bLoging = bLoging;
             m_eBackupOption = eBackupOptionVar;
 
@@ -45,7 +45,7 @@ namespace DatabasebackupApp
                 m_sLogFileName = Path.GetTempPath() + "MWDatabaseBackup_" + strNow + "_log.txt";
             }
 
-            Log("m_strConfigFilePath: " + m_strConfigFilePath);
+            Log("m_strConfigFilePath: " + m_strConfigFolderPath);
 
             if (eBackupOption.TECHDB_BACKUP == eBackupOptionVar)
             {
@@ -99,16 +99,16 @@ namespace DatabasebackupApp
                 Log("Check file in Config File Path directory ");
                 // Plain concatenation; an absolute path from the settings file yields an invalid
                 // combined path and the existence check fails.
-                string strConfigFilePathDatabase = m_strConfigFilePath + "\\" + sDatabasePath;
-                Log("strConfigFilePathDatabase - " + strConfigFilePathDatabase);
-                FileInfo configFilePathDatabaseFI = new FileInfo(strConfigFilePathDatabase);
-                if (false == configFilePathDatabaseFI.Exists)
+                string strConfigFolderDatabasePath = m_strConfigFolderPath + "\\" + sDatabasePath;
+                Log("strConfigFilePathDatabase - " + strConfigFolderDatabasePath);
+                FileInfo configFolderDatabaseFI = new FileInfo(strConfigFolderDatabasePath);
+                if (false == configFolderDatabaseFI.Exists)
                 {
-                    Log("configFilePathDatabaseFI.Exists: false - " + strConfigFilePathDatabase);             
+                    Log("configFilePathDatabaseFI.Exists: false - " + strConfigFolderDatabasePath);             
                     return;
                 }
 
-                sDatabasePath = strConfigFilePathDatabase;
+                sDatabasePath = strConfigFolderDatabasePath;
                 databaseFileInfo = new FileInfo(sDatabasePath);
             }
 
@@ -143,11 +143,11 @@ namespace DatabasebackupApp
         /// </summary>
         internal void CreateMes64Backup()
         {
-            if ("" == m_strConfigFilePath)
+            if ("" == m_strConfigFolderPath)
             {
                 return;
             }
-            string strMes64Path = Path.Combine(m_strConfigFilePath, MES64_FILE_NAME);
+            string strMes64Path = Path.Combine(m_strConfigFolderPath, MES64_FILE_NAME);
 
             Log("sMES64Path: " + strMes64Path);
 
@@ -222,12 +222,12 @@ namespace DatabasebackupApp
             string strDatabasePath = "";
             try
             {
-                if ("" == m_strConfigFilePath)
+                if ("" == m_strConfigFolderPath)
                 {
                     return "";
                 }
 
-                string sConfigPath = Path.Combine(m_strConfigFilePath, CONFIG_FILE_NAME);
+                string sConfigPath = Path.Combine(m_strConfigFolderPath, CONFIG_FILE_NAME);
 
                 Log("sConfigPath: " + sConfigPath);
 
