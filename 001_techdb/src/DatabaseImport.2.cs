@@ -28,23 +28,23 @@ namespace techdb
                 ConnectionType _targetconnectiontype = (Utils.IsSQLiteDatabase(ref _targetConnection)) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
                 DatabaseType targetDatabaseType = Utils.GetDatabaseType(((dynamic)_targetConnection).ConnectionString);
 
-                List<int> ipaAutoChuckApplicableTool = new List<int>();
+                List<int> applicableToolTypes = new List<int>();
                 // Tool types 22 and 23 are left out, as are types whose MillApplicableTool is 0.
                 // The first column is read as the type id.
                 Query = "SELECT* FROM MchToolTypeDesc WHERE(MillApplicableTool not in (0)) AND ID NOT IN(22,23)";
 
                 using (var readerCommand = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _targetconnectiontype, Query))
                 {
-                    using (var dtMchToolTypeDesc = readerCommand.ExecuteReader())
+                    using (var toolTypeReader = readerCommand.ExecuteReader())
                     {
-                        if (dtMchToolTypeDesc.HasRows)
+                        if (toolTypeReader.HasRows)
                         {
-                            while (dtMchToolTypeDesc.Read())
+                            while (toolTypeReader.Read())
                             {
                                 // Convert.ToInt16 throws for ids outside -32768..32767, which
                                 // aborts the whole method through the outer catch before any
                                 // update runs.
-                                ipaAutoChuckApplicableTool.Add(Convert.ToInt16(dtMchToolTypeDesc.GetValue(0)));
+                                applicableToolTypes.Add(Convert.ToInt16(toolTypeReader.GetValue(0)));
                             }
                         }
                     }
@@ -52,17 +52,16 @@ namespace techdb
 
                 // With no applicable tool types this loop issues no mill updates, yet the
                 // thread-mill pass below still runs.
-                foreach (HandofcutsEnum _HandofcutsEnumresults in HandofcutsEnumresults)
+                foreach (HandofcutsEnum handOfCut in HandofcutsEnumresults)
                 {
-                    foreach (int _ipaAutoChuckApplicableTool in ipaAutoChuckApplicableTool)
+                    foreach (int toolType in applicableToolTypes)
                     {
-                        List<MillToolingTables> _lst = new List<MillToolingTables>();//Local variable
                         // A tool type may map to several tooling tables, and each one is updated.
-                        _lst = _MillToolingTables.Where(g => g._ToolID == _ipaAutoChuckApplicableTool).OrderBy(g => g._ToolID).ToList();
+                        List<MillToolingTables> toolingTables = _MillToolingTables.Where(g => g._ToolID == toolType).OrderBy(g => g._ToolID).ToList();
                         // Multiple ToolID linked with multiple TableID
-                        for (int i=0; i< _lst.Count; i++)
+                        for (int i=0; i< toolingTables.Count; i++)
                         {
-                            string strTableName = _lst[i]._ToolingTable.ToString();
+                            string strTableName = toolingTables[i]._ToolingTable;
 
                             // A failure on one table is logged and skipped, so the remaining
                             // tables and entries are still updated.
@@ -76,20 +75,20 @@ namespace techdb
                                         // follows the column's collation, while the other dialects
                                         // compare upper-cased text. Doubling single quotes keeps a
                                         // quote inside the value from ending the literal.
-                                        Query = "UPDATE " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  HandOfCut=N'" + _HandofcutsEnumresults.value.Replace("'", "''") + "'";
+                                        Query = "UPDATE " + strTableName + " SET HandOfCutID  = " + handOfCut.idindex + " where  HandOfCut=N'" + handOfCut.value.Replace("'", "''") + "'";
 
 
                                   
                                 }
                                 else if (targetDatabaseType == DatabaseType.SQLite)
                                 {
-                                    Query = "Update " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  Upper(HandOfCut)=Upper('" + _HandofcutsEnumresults.value.Replace("'", "''") + "')";
+                                    Query = "Update " + strTableName + " SET HandOfCutID  = " + handOfCut.idindex + " where  Upper(HandOfCut)=Upper('" + handOfCut.value.Replace("'", "''") + "')";
                                 }
                                 else
                                 {
                                     // Access, and any database that is neither SQL Server nor SQLite,
                                     // falls into this UCASE form; SQLite has no UCASE.
-                                    Query = "Update " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  UCASE(HandOfCut)=UCASE('" + _HandofcutsEnumresults.value.Replace("'", "''") + "')";
+                                    Query = "Update " + strTableName + " SET HandOfCutID  = " + handOfCut.idindex + " where  UCASE(HandOfCut)=UCASE('" + handOfCut.value.Replace("'", "''") + "')";
                                 }
 
                                 using (var dbCommand = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _targetconnectiontype, Query))
@@ -112,7 +111,7 @@ namespace techdb
 
                 // Runs after all mill tables, once per hand-of-cut entry, with the same
                 // per-dialect matching.
-                foreach (HandofcutsEnum _HandofcutsEnumresults in HandofcutsEnumresults)
+                foreach (HandofcutsEnum handOfCut in HandofcutsEnumresults)
                 {
                     string strTableName = "ThreadMillCondition";
                     string ThreadQuery = string.Empty;
@@ -120,15 +119,15 @@ namespace techdb
                     {
                         if (targetDatabaseType == DatabaseType.SQLServer)
                         {
-                            ThreadQuery = "UPDATE " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  HandOfCut=N'" + _HandofcutsEnumresults.value.Replace("'", "''") + "'";
+                            ThreadQuery = "UPDATE " + strTableName + " SET HandOfCutID  = " + handOfCut.idindex + " where  HandOfCut=N'" + handOfCut.value.Replace("'", "''") + "'";
                         }
                         else if (targetDatabaseType == DatabaseType.SQLite)
                         {
-                            ThreadQuery = "Update " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  Upper(HandOfCut)=Upper('" + _HandofcutsEnumresults.value.Replace("'", "''") + "')";
+                            ThreadQuery = "Update " + strTableName + " SET HandOfCutID  = " + handOfCut.idindex + " where  Upper(HandOfCut)=Upper('" + handOfCut.value.Replace("'", "''") + "')";
                         }
                         else
                         {
-                            ThreadQuery = "Update " + strTableName.ToString() + " SET HandOfCutID  = " + _HandofcutsEnumresults.idindex + " where  UCASE(HandOfCut)=UCASE('" + _HandofcutsEnumresults.value.Replace("'", "''") + "')";
+                            ThreadQuery = "Update " + strTableName + " SET HandOfCutID  = " + handOfCut.idindex + " where  UCASE(HandOfCut)=UCASE('" + handOfCut.value.Replace("'", "''") + "')";
                         }
 
                         using (var dbCommand = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _targetconnectiontype, ThreadQuery))

@@ -13,11 +13,9 @@ public partial class DatabaseImport
     {
         try
         {
-            var s = 0;
             var totalRows = 0;
             string cmdText = string.Empty;
-            techdb.ConnectionType conType = Utils.IsSQLiteDatabase(ref _targetConnection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
-            Utils.GetDatabaseType(_targetConnection.ConnectionString);
+            ConnectionType conType = Utils.IsSQLiteDatabase(ref _targetConnection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
             var lstCribIDs = new List<int>();
             cmdText = "SELECT distinct CRIBID FROM " + tablename + " order by CRIBID";
             using (dynamic cmd = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, conType, cmdText))
@@ -63,8 +61,8 @@ public partial class DatabaseImport
                 try
                 {
                     // Every update runs on its own, so a failing row is logged and skipped while
-                    // the rest still apply. The count in s is not returned.
-                    using (dynamic rdr = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, conType, q)) s += rdr.ExecuteNonQuery();
+                    // the rest still apply.
+                    using (dynamic cmd = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, conType, q)) cmd.ExecuteNonQuery();
                 }
                 catch (Exception ex)
                 {

@@ -21,7 +21,6 @@ namespace techdb
             try
             {
                 ConnectionType dbType = Utils.IsSQLiteDatabase(ref _targetConnection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
-                DatabaseType databaseType = Utils.GetDatabaseType(((dynamic)_targetConnection).ConnectionString);
                 sqlQuery = $"update TurnToolTurretTools set PrimaryOffset = StnNo, SecondaryOffset = StnNo, CompID = 0";
                 using (dynamic TurnToolDbCommand = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, dbType, sqlQuery))
                 {

@@ -21,7 +21,6 @@ namespace techdb
             {
                 // Picks the command flavour for GetDbCommand from the live connection.
                 ConnectionType _ConnType = (Utils.IsSQLiteDatabase(ref _targetConnection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType);
-                DatabaseType _dbType = Utils.GetDatabaseType(_targetConnection.ConnectionString);
                 strSQLSelect = "SELECT MIN(ID) as MINID from in_GuidebushingConfigurations";
                 dynamic _dbCommand1 = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _ConnType, strSQLSelect);
                 using (_dbCommand1)
@@ -54,24 +53,20 @@ namespace techdb
                 // The ID from the plain table goes to units 1 and the ID from the in_ table to
                 // units 2. Keep this pairing the same for both machine tables.
                 strSQL ="update MTMachine set GuideBushingNameID = " + MinGuidebushingHMD.ToString() + " where units =1";
-			    dynamic _dbCommand3 = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _ConnType, strSQL);
-				using (dynamic _dbdataReader = _dbCommand3)
-				    _dbdataReader.ExecuteNonQuery();
+                using (dynamic _dbCommand3 = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _ConnType, strSQL))
+                    _dbCommand3.ExecuteNonQuery();
 
                 strSQL = "update MTMachine set GuideBushingNameID = " + MinGuidebushingSMD.ToString() + " where units =2";
-                dynamic _dbCommand4 = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _ConnType, strSQL);
-                using (dynamic _dbdataReader = _dbCommand4)
-                    _dbdataReader.ExecuteNonQuery();
+                using (dynamic _dbCommand4 = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _ConnType, strSQL))
+                    _dbCommand4.ExecuteNonQuery();
 
                 strSQL = "update TurnMachine set GuideBushingNameID = " + MinGuidebushingHMD.ToString() + " where units =1";
-                dynamic _dbCommand5 = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _ConnType, strSQL);
-                using (dynamic _dbdataReader = _dbCommand5)
-                    _dbdataReader.ExecuteNonQuery();
+                using (dynamic _dbCommand5 = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _ConnType, strSQL))
+                    _dbCommand5.ExecuteNonQuery();
 
                 strSQL = "update TurnMachine set GuideBushingNameID = " + MinGuidebushingSMD.ToString() + " where units =2";
-                dynamic _dbCommand6 = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _ConnType, strSQL);
-                using (dynamic _dbdataReader = _dbCommand6)
-                    _dbdataReader.ExecuteNonQuery();
+                using (dynamic _dbCommand6 = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _ConnType, strSQL))
+                    _dbCommand6.ExecuteNonQuery();
 
             }
             catch (Exception ex)

@@ -39,7 +39,7 @@ namespace techdb
             #endregion
             for (int i = 0; i < listkeys.Count; i++)
             {
-                int key = Convert.ToInt16(listkeys[i]);
+                int key = listkeys[i];
                 List<string> _tables = GetAllMillOperationTables(key);
                 string _tableUpdate = string.Empty;
                 string _inchSql = string.Empty;

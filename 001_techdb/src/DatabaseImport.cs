@@ -145,9 +145,7 @@ namespace techdb
             // listed. SQLite matches it in any letter case; OLE DB providers give "TABLE".
             string[] restrictions = new string[4] { null, null, null, "TABLE" };
 
-            DataTable schemaTable = null;
-
-            schemaTable = ((dynamic)_sourceConnection).GetSchema("Tables", restrictions);
+            DataTable schemaTable = ((dynamic)_sourceConnection).GetSchema("Tables", restrictions);
 
             for (int i = 0; i < schemaTable.Rows.Count; i++)
             {
