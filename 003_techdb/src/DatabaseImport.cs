@@ -45,8 +45,8 @@ namespace techdb
            
             for (int i = 0; i < opIds.Count; i++)
             {
-                int param1 = Convert.ToInt16(opIds[i]);
-                List<string> tableList = GetAllMillOperationTables(param1);
+                int operationId = opIds[i];
+                List<string> tableList = GetAllMillOperationTables(operationId);
 
                 string table = string.Empty;
                 string unit1Query = string.Empty;
@@ -67,17 +67,17 @@ namespace techdb
                         if (table.ToLower().StartsWith("defprm"))
                         {
                             unit1Query = "UPDATE " + table + " SET PositionToolat= 50 WHERE ID IN (SELECT FeaOperID from DefPrmOpPrms WHERE Unit = 1 AND [OperationID] = "
-                                   + param1.ToString() + ")";
+                                   + operationId.ToString() + ")";
                             unit2Query = "UPDATE " + table + " SET PositionToolat = 2 WHERE ID IN (SELECT FeaOperID from DefPrmOpPrms WHERE Unit = 2 AND [OperationID] = "
-                                + param1.ToString() + ")";
+                                + operationId.ToString() + ")";
                         }
                         else if (table.ToLower().StartsWith("tap"))
                         {
                             unit1Query = "UPDATE " + table + " SET PositionToolat= 50 WHERE ID IN (SELECT ID from [Taps Feature Operation] WHERE Units = 1 AND [Operation ID] = "
-                                  + param1.ToString() + ")";
+                                  + operationId.ToString() + ")";
                             unit2Query = "UPDATE " + table + " SET PositionToolat = 2 WHERE " +
                                 " ID IN (SELECT ID from [Taps Feature Operation] WHERE Units = 2 AND [Operation ID] = "
-                                + param1.ToString() + ")";
+                                + operationId.ToString() + ")";
                         }
                        
                         else if (table.ToLower().StartsWith("mshole"))
@@ -85,39 +85,39 @@ namespace techdb
                             // For MSHole tables the unit is stored on the parent mshole row, so it
                             // is reached through a join on MSHoleID.
                             unit1Query = "UPDATE " + table + " SET PositionToolat= 50 WHERE ID IN (SELECT a.ID from MSHoleOper a inner join mshole b on a.MSHoleID= b.ID WHERE b.Units = 1 AND [OperationID] = "
-                                  + param1.ToString() + ")";
+                                  + operationId.ToString() + ")";
                             unit2Query = "UPDATE " + table + " SET PositionToolat = 2 WHERE " +
                                 " ID IN (SELECT a.ID from MSHoleOper a inner join mshole b on a.MSHoleID= b.ID WHERE b.Units = 2 AND [OperationID] = "
-                                + param1.ToString() + ")";
+                                + operationId.ToString() + ")";
                         }
                         else
                         {
                             // Any table not matched above takes its unit from FeaOper1.
                             unit1Query = "UPDATE " + table + " SET PositionToolat= 50  WHERE ID IN (SELECT FeaOperID from FeaOper1  WHERE Units = 1 AND [OperationID] = "
-                                  + param1.ToString() + ")";
+                                  + operationId.ToString() + ")";
                             unit2Query = "UPDATE " + table + " SET  PositionToolat = 2 WHERE ID IN (SELECT FeaOperID from FeaOper1  WHERE Units = 2 AND [OperationID] = "
-                                  + param1.ToString() + ")";
+                                  + operationId.ToString() + ")";
                         }
 #endregion
-                        List<TableField> feaOper = new List<TableField>();
-                        GetTableFields(table, _targetConntype, ref _targetConnection, ref feaOper);
+                        List<TableField> tableFields = new List<TableField>();
+                        GetTableFields(table, _targetConntype, ref _targetConnection, ref tableFields);
 
-                        using (dynamic cOE = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _targetConntype))
+                        using (dynamic updateCommand = ConnectionFactory.GetDbCommand(ref _targetConnection, ref _targetTransaction, _targetConntype))
                         {
                                 // The command is bound to the target connection before any
                                 // statement runs on it.
-                                cOE.Connection = (dynamic)_targetConnection;
+                                updateCommand.Connection = (dynamic)_targetConnection;
 
                             // The update runs only when this table has a PositionToolat column.
                             // Tables without it are skipped silently and get no log line.
-                            if (feaOper.Any((TableField s) => { return s.COLUMN_NAME.Equals("PositionToolat", StringComparison.OrdinalIgnoreCase); }))
+                            if (tableFields.Any((TableField s) => { return s.COLUMN_NAME.Equals("PositionToolat", StringComparison.OrdinalIgnoreCase); }))
                             {
-                                cOE.CommandText = unit1Query;
-                                count = cOE.ExecuteNonQuery();
+                                updateCommand.CommandText = unit1Query;
+                                count = updateCommand.ExecuteNonQuery();
                                 AddLogs(count.ToString() + " row(s) updated for Metric PositionToolat parameter in " + table);
 
-                                cOE.CommandText = unit2Query;
-                                count = cOE.ExecuteNonQuery();
+                                updateCommand.CommandText = unit2Query;
+                                count = updateCommand.ExecuteNonQuery();
                                 AddLogs(count.ToString() + " row(s) updated for Inch PositionToolat parameter in " + table);
 
                             }

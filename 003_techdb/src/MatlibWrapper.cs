@@ -293,7 +293,6 @@ namespace techdb
                     {
                         args[0] = iNewOpId;
                         var col = (System.Collections.IList)typeFeedSpeedService.InvokeMember("GetToolsForOperation", System.Reflection.BindingFlags.InvokeMethod, null, objFeedSpeedService, args);
-                        var iCount = col.Count;
 
                         int index = 1;
                         foreach (dynamic tool in col)

@@ -16,8 +16,8 @@ namespace techdb
 
         public static double ConvertInchesToMeters(double dValue)
         {
-            double dMetToInch = 0.0254;
-            return dValue * dMetToInch;
+            double dInchToMeter = 0.0254;
+            return dValue * dInchToMeter;
         }
 
         /// <summary>
@@ -27,8 +27,8 @@ namespace techdb
         {
             double dFeetToMeter = 0.3048;
 
-            double dValInches = dValue / dFeetToMeter;
-            return dValInches * 12;
+            double dValFeet = dValue / dFeetToMeter;
+            return dValFeet * 12;
         }
 
         /// <summary>
