@@ -25,7 +25,7 @@ namespace techdb
         {
             String TableName = "MESOperTMC";
             string sqlCmd = string.Empty;
-            string sqlCmd2 = "TurnMESOperTMC";
+            string turnTableName = "TurnMESOperTMC";
             dynamic transaction = null;
 
             // The first transaction only clears the two tables before they are refilled.
@@ -44,11 +44,11 @@ namespace techdb
                     Console.WriteLine(TableName + " table records deleted");
 
                     //Delete Turn MES TableRecords
-                    Console.WriteLine("Deleting " + sqlCmd2 + " table records...");
-                    sqlCmd = "DELETE FROM [" + sqlCmd2 + "] ";
+                    Console.WriteLine("Deleting " + turnTableName + " table records...");
+                    sqlCmd = "DELETE FROM [" + turnTableName + "] ";
                     command.CommandText = sqlCmd;
                     command.ExecuteNonQuery();
-                    Console.WriteLine(sqlCmd2 + " table records deleted");
+                    Console.WriteLine(turnTableName + " table records deleted");
                 }
 
                 transaction.Commit();
@@ -106,7 +106,7 @@ namespace techdb
                         // both tables, either one, or neither.
                         if (matlibSchema.opturnMapCount_matlib > 0)
                         {
-                            sqlCmd = "SELECT * from " + sqlCmd2 + " where  MESOperID=" + matlibSchema.opType_matlib + " AND TMCDesc='" + toolName + "'";
+                            sqlCmd = "SELECT * from " + turnTableName + " where  MESOperID=" + matlibSchema.opType_matlib + " AND TMCDesc='" + toolName + "'";
 
                             using (dynamic seloCmd = ConnectionFactory.GetDbCommand(ref _connection, ref transaction, connectionType, sqlCmd))
                             {
@@ -114,7 +114,7 @@ namespace techdb
                                 {
                                     if (!opReader.HasRows)
                                     {
-                                        sqlCmd = "INSERT INTO " + sqlCmd2 + " ([ID],[MESOperID],[TMCDesc]) VALUES (" + MESTurnOpid + "," + matlibSchema.opType_matlib + ",'" + toolName + "')";
+                                        sqlCmd = "INSERT INTO " + turnTableName + " ([ID],[MESOperID],[TMCDesc]) VALUES (" + MESTurnOpid + "," + matlibSchema.opType_matlib + ",'" + toolName + "')";
 
                                         using (dynamic TurnOpInsert = ConnectionFactory.GetDbCommand(ref _connection, ref transaction, connectionType, sqlCmd))
                                         {

@@ -61,9 +61,9 @@ namespace techdb
                 // leaves an empty table with the old rows still in _bkup.
                 Transaction.Commit();
             }
-            bool isMillToolPathPriorityLogicInMC = false;
-            //Geting isMillTPPriorityLogicInMCclass object
-            GetMatlibObject(ref isMillToolPathPriorityLogicInMC);
+            bool isMatlib64Bit = false;
+            //Getting matlib object
+            GetMatlibObject(ref isMatlib64Bit);
             // ID runs across both passes and only grows when a row is inserted, so IDs stay unique
             // and consecutive from 1 in the freshly emptied table.
             int index = 1;

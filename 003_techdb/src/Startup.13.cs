@@ -78,10 +78,10 @@ namespace techdb
                             cmd.CommandText = sqlQuery;
                             // COUNT(*) returns 0 rather than no row for an unmapped operation, so
                             // the cast does not meet a null here.
-                            int rffe_port = (int)(cmd.ExecuteScalar());
+                            int opMapCount = (int)(cmd.ExecuteScalar());
 
                             // Connection Count 값이 없으면 SST 에는 Default 가능성 높아서, 데이터가 없을 경우 날리는 이유
-                            if (rffe_port > 0)
+                            if (opMapCount > 0)
                             {
                                 // Runs only when the operation has at least one map row; the count
                                 // is stored with every entry for that operation.
@@ -92,7 +92,7 @@ namespace techdb
                                     {
                                         materialName2 = "";
                                         materialName2 = materialName[material];
-                                        int conn_type = 1;
+                                        int tmcPriorityCount = 1;
                                         int tool_count = 0;
                                         int materialIndex_e = materialIndex[material];
 
@@ -124,7 +124,7 @@ namespace techdb
                                                 // 0 in the turning slot; the turning pass below
                                                 // swaps these, which is how callers tell the two
                                                 // kinds of entry apart.
-                                                matlibSchemaList.Add(new MatlibSchema(i, classIndex_e, materialIndex_e, materialName2, conn_type, tool_count, toolName, rffe_port, 0));
+                                                matlibSchemaList.Add(new MatlibSchema(i, classIndex_e, materialIndex_e, materialName2, tmcPriorityCount, tool_count, toolName, opMapCount, 0));
                                             }
                                             catch (Exception)
                                             {
@@ -133,7 +133,7 @@ namespace techdb
                                                 // retry adds the entry exactly once.
                                                 matlibObject = GetMatlibObject(ref flag);
                                                 toolName = matlibObject.ToolName(materialIndex_e, classIndex_e, i, tool);
-                                                matlibSchemaList.Add(new MatlibSchema(i, classIndex_e, materialIndex_e, materialName2, conn_type, tool_count, toolName, rffe_port, 0));
+                                                matlibSchemaList.Add(new MatlibSchema(i, classIndex_e, materialIndex_e, materialName2, tmcPriorityCount, tool_count, toolName, opMapCount, 0));
                                             }
                                         }
                                     }
@@ -162,10 +162,10 @@ namespace techdb
                         {
                             sqlQuery = "SELECT COUNT(*) FROM TurnCWMESOperationMap WHERE MESOperID=" + i.ToString();
                             cmd.CommandText = sqlQuery;
-                            int rffe_port = (int)(cmd.ExecuteScalar());
+                            int opMapCount = (int)(cmd.ExecuteScalar());
 
                             // Connection Count 값이 없으면 SST 에는 Default 가능성 높아서, 데이터가 없을 경우 날리는 이유
-                            if (rffe_port > 0)
+                            if (opMapCount > 0)
                             {
                                 for (int class1 = 1; class1 <= classCount; class1++)
                                 {
@@ -174,7 +174,7 @@ namespace techdb
                                     {
                                         materialName2 = "";
                                         materialName2 = materialName[material];
-                                        int conn_type = 1;
+                                        int tmcPriorityCount = 1;
                                         int tool_count = 0;
                                         int materialIndex_e = materialIndex[material];
 
@@ -198,13 +198,13 @@ namespace techdb
                                                 // Turning entries put 0 in the milling slot and the
                                                 // turning map count in the turning slot, the mirror
                                                 // of the milling pass.
-                                                matlibSchemaList.Add(new MatlibSchema(i, classIndex_e, materialIndex_e, materialName2, conn_type, tool_count, toolName, 0, rffe_port));
+                                                matlibSchemaList.Add(new MatlibSchema(i, classIndex_e, materialIndex_e, materialName2, tmcPriorityCount, tool_count, toolName, 0, opMapCount));
                                             }
                                             catch (Exception)
                                             {
                                                 matlibObject = GetMatlibObject(ref flag);
                                                 toolName = matlibObject.ToolName(materialIndex_e, classIndex_e, i, tool);
-                                                matlibSchemaList.Add(new MatlibSchema(i, classIndex_e, materialIndex_e, materialName2, conn_type, tool_count, toolName, 0, rffe_port));
+                                                matlibSchemaList.Add(new MatlibSchema(i, classIndex_e, materialIndex_e, materialName2, tmcPriorityCount, tool_count, toolName, 0, opMapCount));
                                             }
                                         }
                                     }

@@ -115,7 +115,7 @@ namespace techdb
                                                 // entries of every database type.
                                                 if(settings.Count == 2)
                                                 {
-                                                    string even = Utils.GetSQLiteConnectionString(path.InnerText);
+                                                    string connectionString = Utils.GetSQLiteConnectionString(path.InnerText);
                                                     // With databaseType as its only attribute, the entry
                                                     // gets Default="True" and the file is saved before
                                                     // UpdateDatabaseLink runs, so the stored default is
@@ -132,7 +132,7 @@ namespace techdb
                                                     dic.Add("filePath", path.InnerText);
                                                     dic.Add("finalsettingdescription", "Description");
                                                     dic.Add("Default", "True");
-                                                    UpdateDatabaseLink(even, "sqlite", dic);
+                                                    UpdateDatabaseLink(connectionString, "sqlite", dic);
 
                                                 }
                                             }
@@ -203,7 +203,7 @@ namespace techdb
                                             // "(user)" added when a user id is present, e.g.
                                             // "SRV01\TechDB(sa)". Integrated-auth entries have no
                                             // suffix.
-                                            finalselectedvalues = servername.ToString() + "\\" + dbname.ToString();
+                                            finalselectedvalues = servername + "\\" + dbname;
 
                                             if (userid.Length > 0)
                                             {
@@ -622,7 +622,6 @@ namespace techdb
                                             string dbname = string.Empty;
                                             string userid = string.Empty;
                                             string passwoard = string.Empty;
-                                            string finalselectedvalues = string.Empty;
 
                                             if (serverID != null)
                                             {
@@ -732,18 +731,18 @@ namespace techdb
                         {
                             if(databaseType == "sqlite" || databaseType == "ms-access")
                             {
-                                XmlNodeList settingsd = root.SelectNodes("applicationSettings/setting/filePath");
-                                if (settingsd != null)
+                                XmlNodeList filePathNodes = root.SelectNodes("applicationSettings/setting/filePath");
+                                if (filePathNodes != null)
                                 {
-                                    for (int i = 0; i < settingsd.Count; i++)
+                                    for (int i = 0; i < filePathNodes.Count; i++)
                                     {
                                         // Attributes[1] must be named Default. The reset above
                                         // always appends Default at the end, so after it an entry
                                         // with exactly two attributes meets this test. The
                                         // filePath here is compared as stored, not made absolute.
-                                        if (settingsd[i].InnerText == _params["filePath"] && settingsd[i].ParentNode.Attributes[1].Name == "Default")
+                                        if (filePathNodes[i].InnerText == _params["filePath"] && filePathNodes[i].ParentNode.Attributes[1].Name == "Default")
                                         {
-                                            settingsd[i].ParentNode.Attributes[1].Value = "True";
+                                            filePathNodes[i].ParentNode.Attributes[1].Value = "True";
                                             _params["Default"] = "True";
                                         }
                                     }
@@ -751,17 +750,17 @@ namespace techdb
                             }
                             else if(databaseType =="sql")
                             {
-                                XmlNodeList settingss = root.SelectNodes("applicationSettings/setting");
-                                if (settingss != null)
+                                XmlNodeList settingNodes = root.SelectNodes("applicationSettings/setting");
+                                if (settingNodes != null)
                                 {
-                                    for (int i = 0; i < settingss.Count; i++)
+                                    for (int i = 0; i < settingNodes.Count; i++)
                                     {
                                         // Any of serverID, databaseName or userId missing from a
                                         // sql setting makes the indexer return null and InnerText
                                         // throw, which ends the whole call as COMMON_ERROR.
-                                        if (settingss[i].Attributes[0].Name == "databaseType" && settingss[i].Attributes[0].Value == "sql" && settingss[i]["serverID"].InnerText == _params["serverID"] && settingss[i]["databaseName"].InnerText == _params["databaseName"] && settingss[i]["userId"].InnerText == _params["userId"] && settingss[i].Attributes[1].Name == "Default")
+                                        if (settingNodes[i].Attributes[0].Name == "databaseType" && settingNodes[i].Attributes[0].Value == "sql" && settingNodes[i]["serverID"].InnerText == _params["serverID"] && settingNodes[i]["databaseName"].InnerText == _params["databaseName"] && settingNodes[i]["userId"].InnerText == _params["userId"] && settingNodes[i].Attributes[1].Name == "Default")
                                         {
-                                            settingss[i].Attributes[1].Value = "True";
+                                            settingNodes[i].Attributes[1].Value = "True";
                                             _params["Default"] = "True";
                                         }
                                     }
@@ -950,7 +949,6 @@ namespace techdb
                                             string dbname = string.Empty;
                                             string userid = string.Empty;
                                             string passwoard = string.Empty;
-                                            string finalselectedvalues = string.Empty;
 
                                             if (serverID != null)
                                             {
@@ -1028,10 +1026,10 @@ namespace techdb
             {
                 Status status = null;
                 Dictionary<string, string> _params = new Dictionary<string, string>();
-                Status connectionDD = ReadConfiguredParamaters(ref _params);
+                Status readStatus = ReadConfiguredParamaters(ref _params);
                 // Code 0 is taken as success here. A missing connectionString key makes the
                 // indexer throw and the call ends as COMMON_ERROR, not as a null-value failure.
-                if (connectionDD.Code == 0 && _params["connectionString"] != null)
+                if (readStatus.Code == StatusCode.SUCCESS && _params["connectionString"] != null)
                 {
                     if (_params["databaseType"] == "sqlite" && _params["filePath"] != null)
                     {
@@ -1078,7 +1076,7 @@ namespace techdb
                 }
                 else
                 {
-                    return new Status(StatusCode.FAILED, connectionDD.Message);
+                    return new Status(StatusCode.FAILED, readStatus.Message);
                 }
             }
             catch (Exception e)

@@ -23,7 +23,6 @@ namespace techdb
                 string backupFilePath = string.Empty;
                 try
                 {
-                    string sMessages = string.Empty;
                     Dictionary<string, string> paramsVals = new Dictionary<string, string>();                    
                     
                     bool isStandAloneApp = IsPropertyExist(args, "StandAloneApp");
@@ -134,13 +133,12 @@ namespace techdb
                     // is used directly.
                     if (args.ImportDatabaseType == "ms-access")
                     {
-                        string SqlAceOLEDBVersion = string.Empty;
-                        bool is64BitDrvInstalled = is64BitAceOLEDBInstalled(ref SqlAceOLEDBVersion);
+                        string msAccessDriverName = string.Empty;
 
-                        if (is64BitDrvInstalled)
+                        if (is64BitAceOLEDBInstalled(ref msAccessDriverName))
                         {
-                            Console.WriteLine("Access Driver Name x64 : " + SqlAceOLEDBVersion);
-                            sourceDBConnectionString = "Provider=" + SqlAceOLEDBVersion + ";Data Source=" + args.FilePath;
+                            Console.WriteLine("Access Driver Name x64 : " + msAccessDriverName);
+                            sourceDBConnectionString = "Provider=" + msAccessDriverName + ";Data Source=" + args.FilePath;
                         }
                         else
                         {
@@ -153,12 +151,11 @@ namespace techdb
                                 Console.WriteLine("Using Access Driver x86");
                                 isInAnotherProcess = true;
 
-                                Type type = Type.GetTypeFromProgID("PelraLia.SWCAM.2026");
-                                dynamic obj = ComExt.CreateInstance(type.GUID, true);
+                                dynamic comWrapper = ComExt.CreateInstance(Type.GetTypeFromProgID("PelraLia.SWCAM.2026").GUID, true);
 
                                 string sImportError = string.Empty;
                                 migrationProps.Add("sourceDBFilePath", args.FilePath);
-                                if (obj.ImportDatabase(migrationProps, ref sImportError))
+                                if (comWrapper.ImportDatabase(migrationProps, ref sImportError))
                                 {
                                     return new Status(StatusCode.SUCCESS, "sDatabaseImportedSuccessfully") { Info = new KeyValuePair<string, string>("sBackupFilePathMessage", backupFilePath) };
                                 }

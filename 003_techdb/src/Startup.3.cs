@@ -22,15 +22,15 @@ namespace techdb
                     if (((configParams["databaseType"] == "sqlite") || (configParams["databaseType"] == "ms-access")) && ((args.ImportDatabaseType == "sqlite") || (args.ImportDatabaseType == "ms-access")))
                     {
                         string targetFilePath = configParams["filePath"];
-                        string destinationFilePath = args.FilePath;
-                        string backupFileName = string.Empty;
+                        string sourceFilePath = args.FilePath;
+                        string backupFilePath = string.Empty;
                         // The backup runs before the copy, so if it throws, the catch returns
                         // FAILED and the configured file is left untouched.
-                        DoDatabaseBackup(ref backupFileName);
-                        Console.WriteLine("Backup file created for old database at :" + backupFileName);
+                        DoDatabaseBackup(ref backupFilePath);
+                        Console.WriteLine("Backup file created for old database at :" + backupFilePath);
                         // Copies the imported file over the configured path; true allows replacing
                         // the existing file.
-                        System.IO.File.Copy(destinationFilePath, targetFilePath, true);
+                        System.IO.File.Copy(sourceFilePath, targetFilePath, true);
                         Console.WriteLine("Copied to " + targetFilePath);
                         return new Status(StatusCode.SUCCESS, "Copied to " + targetFilePath);
                     }
@@ -106,17 +106,17 @@ namespace techdb
         private bool is64BitAceOLEDBInstalled(ref string driverName)
         {
             driverName = "";
-            OleDbDataReader oleDbEnumerator = OleDbEnumerator.GetRootEnumerator();
-            while (oleDbEnumerator.Read())
+            OleDbDataReader providerReader = OleDbEnumerator.GetRootEnumerator();
+            while (providerReader.Read())
             {
                 // Takes the first enumerated provider whose name contains the ACE prefix.
-                if (oleDbEnumerator.GetValue(0).ToString().Contains("Microsoft.ACE.OLEDB."))
+                if (providerReader.GetValue(0).ToString().Contains("Microsoft.ACE.OLEDB."))
                 {
-                    driverName = oleDbEnumerator.GetValue(0).ToString();
+                    driverName = providerReader.GetValue(0).ToString();
                     break;
                 }
             }
-            oleDbEnumerator.Close();
+            providerReader.Close();
             return driverName.Length > 0;
         }
     }

@@ -53,10 +53,10 @@ namespace techdb
 
             try
             {
-                string line;
+                string sqlScript;
                 using (sr = new StreamReader(filePath))
                 {
-                    line = sr.ReadToEnd();
+                    sqlScript = sr.ReadToEnd();
                 }
 
                 var connectionFactory = new ConnectionFactory();
@@ -67,7 +67,7 @@ namespace techdb
 
                     dynamic tran = connection.BeginTransaction();
                     using (tran)
-                    using (var command = ConnectionFactory.GetDbCommand(ref connection, ref tran, Utils.IsSQLiteDatabase(ref connection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType, line))
+                    using (var command = ConnectionFactory.GetDbCommand(ref connection, ref tran, Utils.IsSQLiteDatabase(ref connection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType, sqlScript))
                     {
                         command.ExecuteNonQuery();
                         tran.Commit();
@@ -127,7 +127,7 @@ namespace techdb
             }
             else if (parameters["databaseType"] == "sql")
             {
-                string database = GetConnectionString();
+                string connectionString = GetConnectionString();
 
                 // The server writes the file; the path is this machine's temporary folder, so a
                 // server on this machine puts it where the caller reports and deletes it.
@@ -140,7 +140,7 @@ namespace techdb
                     dynamic connection = null;
                     dynamic transaction = null;
 
-                    using (connection = connectionFactory.GetConnection(database))
+                    using (connection = connectionFactory.GetConnection(connectionString))
                     {
                         connection.Open();
 
@@ -170,12 +170,12 @@ namespace techdb
         /// <summary>
         /// Release Database connection
         /// </summary>
-        private void ReleaseDBConnection(ref dynamic _connection)
+        private void ReleaseDBConnection(ref dynamic connection)
         {
-            if (_connection != null)
+            if (connection != null)
             {
-                _connection.Close();
-                _connection = null;
+                connection.Close();
+                connection = null;
             }
         }
 
@@ -193,8 +193,6 @@ namespace techdb
                 string configFilePath = getConfigFilePath();
 
                 outParams.Add("configFilePath", configFilePath);
-
-                List<gridschema> items = new List<gridschema>(); ;
 
                 SettingConfiguredParamaters(ref outParams);
 
@@ -227,11 +225,11 @@ namespace techdb
                                             modulesNode = doc.CreateNode(XmlNodeType.Element, "modules", "");
                                         }
 
-                                        var modAtrt = doc.CreateAttribute("appRuntimeType");
+                                        var appRuntimeTypeAttr = doc.CreateAttribute("appRuntimeType");
 
-                                        modAtrt.Value = attr.Value;
+                                        appRuntimeTypeAttr.Value = attr.Value;
 
-                                        modulesNode.Attributes.Append(modAtrt);
+                                        modulesNode.Attributes.Append(appRuntimeTypeAttr);
 
                                         applicationNode.AppendChild(modulesNode);
 

@@ -25,7 +25,7 @@ namespace techdb
             try
             {
                 var config_XmlDoc = new XmlDocument();
-                bool Switchstatus = false;
+                bool connectionStringUpdated = false;
                 bool defaultSettingStatus = false;
                 string configFilePath = getConfigFilePath();
                 config_XmlDoc.Load(configFilePath);
@@ -68,7 +68,7 @@ namespace techdb
                                     value.InnerText = databaseType == "sql" ? Utils.ProtectSecret(connectionString) : connectionString;
                                     childnode.AppendChild(value);
                                     config_XmlDoc.Save(configFilePath);
-                                    Switchstatus = true;
+                                    connectionStringUpdated = true;
                                 }
                                 else if (attr.Name.ToLower().Equals("databasetype") == true)
                                 {
@@ -221,7 +221,7 @@ namespace techdb
                 // Success needs both the connection string to have been rewritten and a default to
                 // have been resolved. Only then is the cached string replaced and the current
                 // connection released, so the next access uses the new settings.
-                if (Switchstatus && defaultSettingStatus)
+                if (connectionStringUpdated && defaultSettingStatus)
                 {
                     config_XmlDoc.Save(configFilePath);
                     cachedConnectionString = connectionString;
@@ -244,19 +244,19 @@ namespace techdb
             Assembly asm = Assembly.GetExecutingAssembly();
             string uischeme = "file";
             string jsonPath = Path.Combine(Path.GetDirectoryName(asm.Location), "HOW-TO_Samples", args.ToString(), HostCSharpCore.Utils.Getuischeme(uischeme), "uidata.json");
-            var list_virtual_machine_documentation = new List<dynamic>();
+            var virtualMachines = new List<dynamic>();
             if (System.IO.File.Exists(jsonPath))
             {
-                string jsonstring = System.IO.File.ReadAllText(@jsonPath);
-                dynamic d = JsonConvert.DeserializeObject(jsonstring);
+                string jsonstring = System.IO.File.ReadAllText(jsonPath);
+                dynamic uiData = JsonConvert.DeserializeObject(jsonstring);
                 // Every entry of "virtualmachines" is copied as an object the host can hand on. This
                 // has the same layout and missing-key behaviour as the machines list.
-                foreach (var item in d["virtualmachines"])
+                foreach (var item in uiData["virtualmachines"])
                 {
-                    list_virtual_machine_documentation.Add(item.ToObject<ExpandoObject>());
+                    virtualMachines.Add(item.ToObject<ExpandoObject>());
                 }
             }
-            return list_virtual_machine_documentation;
+            return virtualMachines;
         }
         public async Task<object> GetVirtualMachinePathDetail(object args)
         {
@@ -327,13 +327,13 @@ namespace techdb
         }
         public async Task<object> SetVirtualMachinePath(object args)
         {
-            string folderBrowserDialog_SelectedPath = (string)(((dynamic)args).folderName);
+            string folderPath = (string)(((dynamic)args).folderName);
             string strPath;
             strPath = "SimulationMachinePath";
             // A trailing backslash is forced, so "C:\Sim" is stored as "C:\Sim\". Trim is used
             // only for the check, so any surrounding whitespace is stored as it was. A null
             // folderName throws before the try and is not caught.
-            if (!folderBrowserDialog_SelectedPath.Trim().EndsWith("\\")) folderBrowserDialog_SelectedPath = folderBrowserDialog_SelectedPath + "\\";
+            if (!folderPath.Trim().EndsWith("\\")) folderPath = folderPath + "\\";
             try
             {
                 // The key is opened writable. If neither the user key nor the machine key exists,
@@ -343,7 +343,7 @@ namespace techdb
                 {
                     if (localKey_CU != null)
                     {
-                        localKey_CU.SetValue(strPath, folderBrowserDialog_SelectedPath);
+                        localKey_CU.SetValue(strPath, folderPath);
                         localKey_CU.Close();
                     }
                     else
@@ -352,7 +352,7 @@ namespace techdb
                         {
                             if (localKey_LM != null)
                             {
-                                localKey_LM.SetValue(strPath, folderBrowserDialog_SelectedPath);
+                                localKey_LM.SetValue(strPath, folderPath);
                                 localKey_LM.Close();
                             }
                         }
@@ -380,19 +380,19 @@ namespace techdb
         }
         public async Task<object> SetPostControllerPath(object args)
         {
-            string folderBrowserDialog_SelectedPath = (string)(((dynamic)args).folderName);
+            string folderPath = (string)(((dynamic)args).folderName);
             string strPath;
             strPath = "ControllerPath";
             // Same trailing-backslash rule as SetVirtualMachinePath. The value is stored as
             // ControllerPath under the PostData key.
-            if (!folderBrowserDialog_SelectedPath.Trim().EndsWith("\\")) folderBrowserDialog_SelectedPath = folderBrowserDialog_SelectedPath + "\\";
+            if (!folderPath.Trim().EndsWith("\\")) folderPath = folderPath + "\\";
             try
             {
                 using (RegistryKey localKey_CU = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\SOLIDWORKS\SOLIDWORKS CAM\PostData", true))
                 {
                     if (localKey_CU != null)
                     {
-                        localKey_CU.SetValue(strPath, folderBrowserDialog_SelectedPath);
+                        localKey_CU.SetValue(strPath, folderPath);
                         localKey_CU.Close();
                     }
                     else
@@ -401,7 +401,7 @@ namespace techdb
                         {
                             if (localKey_LM != null)
                             {
-                                localKey_LM.SetValue(strPath, folderBrowserDialog_SelectedPath);
+                                localKey_LM.SetValue(strPath, folderPath);
                                 localKey_LM.Close();
                             }
                         }

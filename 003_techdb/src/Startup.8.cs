@@ -7,12 +7,12 @@ namespace techdb
 {
     public partial class Startup
     {
-        private void RefreshMaterialsTable(ConnectionType connectionType, ref dynamic _connection, ref dynamic _trasanction)
+        private void RefreshMaterialsTable(ConnectionType connectionType, ref dynamic _connection, ref dynamic _transaction)
         {
             // backup materials data and delete data from table
             var tableName = $"MESMaterials";
             string query = string.Empty;
-            using (dynamic command = ConnectionFactory.GetDbCommand(ref _connection,ref _trasanction, connectionType))
+            using (dynamic command = ConnectionFactory.GetDbCommand(ref _connection,ref _transaction, connectionType))
             {
                 command.Connection = _connection;
                 //Backup table
@@ -46,9 +46,9 @@ namespace techdb
                 Console.WriteLine($"{tableName} table records deleted");
                 // insert default materials
                 Console.WriteLine("Adding materials to the table");
-                var isREadMaterialsData = false;
-                var jarray = GetMatlibObject(ref isREadMaterialsData);
-                List<string> matList = GetMaterialList(ref jarray);
+                var isMatlib64Bit = false;
+                var matlibObject = GetMatlibObject(ref isMatlib64Bit);
+                List<string> matList = GetMaterialList(ref matlibObject);
                     int materialId = 0;
                 string materialNamefromTable = string.Empty;
                     for (int i = 0; i < matList.Count; i++)
@@ -67,7 +67,7 @@ namespace techdb
                         string sqlMaterialName = (materialNamefromTable ?? string.Empty).Replace("'", "''");
                         query = $"SELECT [Default], [StockGroupId] FROM {tableName}_bkup WHERE [Desc]='{sqlMaterialName}'";
 
-                        using (dynamic serachCommand = ConnectionFactory.GetDbCommand(ref _connection, ref _trasanction, connectionType))
+                        using (dynamic serachCommand = ConnectionFactory.GetDbCommand(ref _connection, ref _transaction, connectionType))
                         {
                             serachCommand.Connection = _connection;
                             serachCommand.CommandText = query;
@@ -86,7 +86,7 @@ namespace techdb
                                             // ("True"/"False") or as a number; text maps to 1 or 0
                                             // and anything else is converted numerically, so both
                                             // column types give a 0/1 flag.
-                                            isDefault = ((serachDataAdap.GetValue(0).ToString().ToLower().ToString().Contains("true")) || (serachDataAdap.GetValue(0).ToString().ToLower().ToString().Contains("false"))) ? ((serachDataAdap.GetValue(0).ToString().ToLower() == "true") ? 1 : 0) : Convert.ToInt16(serachDataAdap.GetValue(0));
+                                            isDefault = ((serachDataAdap.GetValue(0).ToString().ToLower().Contains("true")) || (serachDataAdap.GetValue(0).ToString().ToLower().Contains("false"))) ? ((serachDataAdap.GetValue(0).ToString().ToLower() == "true") ? 1 : 0) : Convert.ToInt16(serachDataAdap.GetValue(0));
                                         }
                                         if (serachDataAdap.GetValue(1).ToString() != "")
                                         {
@@ -102,7 +102,7 @@ namespace techdb
                         }
 
                         query = $"INSERT INTO [MESMaterials] ([ID],[Desc],[Default],[StockGroupId]) VALUES ({materialId.ToString()},'{sqlMaterialName}',{isDefault.ToString()},{stockGroupId.ToString()})";
-                        using (dynamic insertCommand = ConnectionFactory.GetDbCommand(ref _connection, ref _trasanction, connectionType, query))
+                        using (dynamic insertCommand = ConnectionFactory.GetDbCommand(ref _connection, ref _transaction, connectionType, query))
                         {
                             insertCommand.ExecuteNonQuery();
                         }
@@ -113,7 +113,7 @@ namespace techdb
             {
                 Console.WriteLine("Deleting backup[MESMaterials_bkup] table...");
                 query = $"DROP TABLE [{tableName}_bkup] ";
-                using (dynamic bkcommand = ConnectionFactory.GetDbCommand(ref _connection, ref _trasanction, connectionType, query))
+                using (dynamic bkcommand = ConnectionFactory.GetDbCommand(ref _connection, ref _transaction, connectionType, query))
                 {
                     bkcommand.ExecuteNonQuery();
                 }

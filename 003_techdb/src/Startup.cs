@@ -28,7 +28,7 @@ namespace techdb
                     {
                         ReadConfiguredParamaters(ref paramConfiguration);
                     }
-                    string targetSourceDBFilePath = paramConfiguration["connectionString"];
+                    string targetDBConnectionString = paramConfiguration["connectionString"];
                     // Allowed pairs: a configured sqlite or sql database may import sqlite,
                     // ms-access or sql; a configured ms-access database may only import ms-access.
                     // Anything else returns the unsupported-combination status.
@@ -36,19 +36,18 @@ namespace techdb
                         || (paramConfiguration["databaseType"] == "sql" && (args.ImportDatabaseType == "sql" || args.ImportDatabaseType == "sqlite" || args.ImportDatabaseType == "ms-access"))
                         || (paramConfiguration["databaseType"] == "ms-access" && args.ImportDatabaseType == "ms-access"))
                     {
-                        string sourceDBFilePath = String.Empty;
-                        string targetDBFilePath = String.Empty;
+                        string sourceDBConnectionString = String.Empty;
                         if (args.ImportDatabaseType == "sqlite")
                         {
-                            targetDBFilePath = Utils.GetSQLiteConnectionString(args.FilePath);
+                            sourceDBConnectionString = Utils.GetSQLiteConnectionString(args.FilePath);
                         }
                         else if (args.ImportDatabaseType == "ms-access")
                         {
-                            targetDBFilePath = Utils.GetMSAccessConnectionString(args.FilePath);
+                            sourceDBConnectionString = Utils.GetMSAccessConnectionString(args.FilePath);
                         }
                         else if (args.ImportDatabaseType == "sql")
                         {
-                            targetDBFilePath = Utils.GetSQLServerConnectionString(args);
+                            sourceDBConnectionString = Utils.GetSQLServerConnectionString(args);
                         }
                         else
                         {
@@ -57,9 +56,8 @@ namespace techdb
                             return new Status(StatusCode.FAILED, "failed");
                         }
 
-                        // The names swap roles here: the configured database's connection string
-                        // is the import target, while targetDBFilePath holds the chosen source.
-                        sourceDBFilePath = targetSourceDBFilePath;
+                        // The configured database's connection string is the import target, while
+                        // sourceDBConnectionString holds the chosen source.
                         Dictionary<string, string> parameters = new Dictionary<string, string>();
 
 
@@ -83,7 +81,7 @@ namespace techdb
                             parameters.Add("isStandAloneApp", "false");
                         }
 
-                        parameters.Add("targetDBConnString", sourceDBFilePath);
+                        parameters.Add("targetDBConnString", targetDBConnectionString);
                         // Only a case-insensitive "true" enables forced import; a missing key or
                         // any other value gives "false".
                         if (paramConfiguration.ContainsKey("forceToImport") && paramConfiguration["forceToImport"].ToLower() == "true")
@@ -103,7 +101,7 @@ namespace techdb
                                 Console.WriteLine("Access Driver Name x64 : " + msAccessDriverName);
                                 // With a 64-bit driver the Access connection string is rebuilt
                                 // from the detected provider name, replacing the one from Utils.
-                                targetDBFilePath = "Provider=" + msAccessDriverName + ";Data Source=" + args.FilePath;
+                                sourceDBConnectionString = "Provider=" + msAccessDriverName + ";Data Source=" + args.FilePath;
                             }
                             else
                             {
@@ -117,18 +115,18 @@ namespace techdb
                                     // the Access file in another process; it receives the same
                                     // parameters plus the Access file path.
                                     dynamic comWrapper = ComExt.CreateInstance(Type.GetTypeFromProgID("PelraLia.SWCAM.2026").GUID, true);
-                                    string sourceDBType = string.Empty;
+                                    string errorMessage = string.Empty;
                                     parameters.Add("sourceDBFilePath", args.FilePath);
-                                    if (comWrapper.IsValidDBVersionToImport(parameters, ref sourceDBType))
+                                    if (comWrapper.IsValidDBVersionToImport(parameters, ref errorMessage))
                                     {
                                         return new Status(StatusCode.SUCCESS, "Valid Database file");
                                     }
                                     else
                                     {
-                                        Console.WriteLine("Error : " + sourceDBType);
+                                        Console.WriteLine("Error : " + errorMessage);
                                         // On a failed check, the helper's ref output carries the
                                         // reason text returned in the status.
-                                        return new Status(StatusCode.FAILED, sourceDBType);
+                                        return new Status(StatusCode.FAILED, errorMessage);
                                     }
                                 }
                                 catch (Exception e)
@@ -145,7 +143,7 @@ namespace techdb
 
                         // Added only on the in-process path; the COM branch has already returned
                         // by now.
-                        parameters.Add("sourceDBConnString", targetDBFilePath);
+                        parameters.Add("sourceDBConnString", sourceDBConnectionString);
 
                         DatabaseMigration DBMigration = new DatabaseMigration();
                         return DBMigration.IsValidDBVersionToImport(parameters);

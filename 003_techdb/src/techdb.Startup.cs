@@ -361,20 +361,20 @@ namespace techdb
             dynamic keyValue = null;
             try
             {
-                using (RegistryKey CWSW_RegKey = Registry.CurrentUser.OpenSubKey(HKCU_Path.ToString()))
+                using (RegistryKey CWSW_RegKey = Registry.CurrentUser.OpenSubKey(HKCU_Path))
                 {
                     if (CWSW_RegKey != null)
-                        keyValue = CWSW_RegKey.GetValue(keyName.ToString());
+                        keyValue = CWSW_RegKey.GetValue(keyName);
 
                     // The machine-wide hive is consulted when either the per-user key is missing
                     // or it lacks the value, so a per-user value always takes precedence over the
                     // machine value.
                     if (keyValue == null || CWSW_RegKey == null)
                     {
-                        using (RegistryKey LocalMachine_CWSW_RegKey = Registry.LocalMachine.OpenSubKey(HKCU_Path.ToString()))
+                        using (RegistryKey LocalMachine_CWSW_RegKey = Registry.LocalMachine.OpenSubKey(HKCU_Path))
                         {
                             if (LocalMachine_CWSW_RegKey != null)
-                                keyValue = LocalMachine_CWSW_RegKey.GetValue(keyName.ToString());
+                                keyValue = LocalMachine_CWSW_RegKey.GetValue(keyName);
                             else
                                 keyValue = 0;
                         }
@@ -390,7 +390,7 @@ namespace techdb
             }
 
             // Any failure on the lookup path reports "0", the same text as an absent key.
-            return '0'.ToString();
+            return "0";
         }
         /// <summary>
         /// Reads only the per-user hive and defaults to "1" whenever the key or value is absent,
@@ -402,11 +402,11 @@ namespace techdb
             dynamic keyValue = null;
             try
             {
-                using (RegistryKey CWSW_RegKey = Registry.CurrentUser.OpenSubKey(HKCU_Path.ToString()))
+                using (RegistryKey CWSW_RegKey = Registry.CurrentUser.OpenSubKey(HKCU_Path))
                 {
                     if (CWSW_RegKey != null)
                     {
-                        keyValue = CWSW_RegKey.GetValue(keyName.ToString());
+                        keyValue = CWSW_RegKey.GetValue(keyName);
                         if (keyValue == null)
                         {
                             keyValue = 1;
@@ -425,7 +425,7 @@ namespace techdb
                 Console.WriteLine(exception.Message);
             }
 
-            return '1'.ToString();
+            return "1";
         }
 
         /// <summary>
@@ -437,20 +437,20 @@ namespace techdb
             dynamic keyValue = null;
             try
             {
-                using (RegistryKey CWSW_RegKey = Registry.CurrentUser.OpenSubKey(HKCU_Path.ToString()))
+                using (RegistryKey CWSW_RegKey = Registry.CurrentUser.OpenSubKey(HKCU_Path))
                 {
                     if (CWSW_RegKey != null)
                     {
-                        keyValue = CWSW_RegKey.GetValue(keyName.ToString());
+                        keyValue = CWSW_RegKey.GetValue(keyName);
                         if (keyValue == null)
                         {
-                            Console.WriteLine(keyName.ToString() + " Key is not present");
+                            Console.WriteLine(keyName + " Key is not present");
                             keyValue = 0;
                         }
                     }
                     else
                     {
-                        Console.WriteLine(HKCU_Path.ToString() + " registry path is  not present");
+                        Console.WriteLine(HKCU_Path + " registry path is  not present");
                         keyValue = 0;
                     }
                 }
