@@ -18,19 +18,19 @@ namespace techdb
                 // blnStatus is passed by ref and is not read afterwards.
                 bool blnStatus = false;
                 dynamic matlib = GetMatlibObject(ref blnStatus);
-                int intRecords = matlib.ClassCount();
-                Console.WriteLine("Class Count : " + intRecords);
-                List<OutParam> dblist = new List<OutParam>();
+                int classCount = matlib.ClassCount();
+                Console.WriteLine("Class Count : " + classCount);
+                List<OutParam> classList = new List<OutParam>();
                 // ClassName is read with indexes 1 to the count, while OutParam is given a
                 // zero-based index, so class 1 is stored as 0.
-                for (int i = 1; i <= intRecords; i++)
+                for (int i = 1; i <= classCount; i++)
                 {
-                    string db = matlib.ClassName(i);
-                    Console.WriteLine("Class Name : " + db);
-                    OutParam par = new OutParam(i - 1, db);
-                    dblist.Add(par);
+                    string className = matlib.ClassName(i);
+                    Console.WriteLine("Class Name : " + className);
+                    OutParam par = new OutParam(i - 1, className);
+                    classList.Add(par);
                 }
-                return dblist;
+                return classList;
             }
             catch (Exception ex)
             {
@@ -75,7 +75,6 @@ namespace techdb
         {
             try
             {
-                List<string> dc = new List<string>();
                 string LayoutFile = getPostControllerPath();
                 if (LayoutFile.EndsWith("\\"))
                 {

@@ -64,15 +64,15 @@ namespace techdb
                         if (connType == ConnectionType.SQLiteType)
                         {
                             // Any SQLite code other than 1 or 3 stays TEXT, the default set above.
-                            if (1 == field.DATA_TYPE)
+                            if ((int)SQLiteType.INTEGER == field.DATA_TYPE)
                             {
                                 fielType = "INTEGER";
                             }
-                            else if (3 == field.DATA_TYPE)
+                            else if ((int)SQLiteType.REAL == field.DATA_TYPE)
                             {
                                 fielType = "REAL";
                             }
-                            else if (2 == field.DATA_TYPE)
+                            else if ((int)SQLiteType.TEXT == field.DATA_TYPE)
                             {
                                 fielType = "TEXT";
                             }

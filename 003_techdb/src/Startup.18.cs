@@ -120,7 +120,7 @@ namespace techdb
 
                 // Removes every occurrence of "Machine" from the name, not only a prefix, so the
                 // remainder names the subfolder to list.
-                var machineName = ((string)args.machineName).Replace("Machine","").ToString();
+                var machineName = ((string)args.machineName).Replace("Machine","");
                 Console.WriteLine("Path  3",path+machineName);
                     // Throws if the folder is missing; the catch then makes the method return
                     // null.

@@ -21,22 +21,22 @@ namespace techdb
                 bool isMatDb = false;
                 // GetMatlibObject sets isMatDb by ref, which decides which editor and which unit
                 // mechanism are used below.
-                var path = GetMatlibObject(ref isMatDb);
-                if (path == null)
+                var matlib = GetMatlibObject(ref isMatDb);
+                if (matlib == null)
                     return new Status(StatusCode.FAILED, "sMatlibIsNotInstalled");
 
-                string MatLibPath = path.ProgramPath();
+                string MatLibPath = matlib.ProgramPath();
                 Console.WriteLine("Matlib Installation Path : " + MatLibPath);
                 var exePath = "";
                 var exeName = "";
 
                 if (!isMatDb)
                 {
-                    string valueToWrite1 = "metric mode";
-                    var iniFile1 = new IniFile(Path.Combine(MatLibPath, "settings.ini"));
+                    string metricModeKey = "metric mode";
+                    var iniFile = new IniFile(Path.Combine(MatLibPath, "settings.ini"));
                     // Writes args.metricMode unchanged under the "metric mode" key of the
                     // [settings] section.
-                    iniFile1.Write(valueToWrite1, args.metricMode, "settings");
+                    iniFile.Write(metricModeKey, args.metricMode, "settings");
 
                     exeName = "Matlib";
                     exePath = Path.Combine(MatLibPath, "Matlib.exe");
@@ -46,7 +46,7 @@ namespace techdb
                     // Only the exact string "True" selects metric. Any other value, including
                     // "true", selects the non-metric unit.
                     var isMetric = (args.metricMode == "True") ? true : false;
-                    path.SetMatlibUnit(isMetric); // Dynamically set Matlib database unit from the requested mode
+                    matlib.SetMatlibUnit(isMetric); // Dynamically set Matlib database unit from the requested mode
                     exeName = "Material Library";
                     exePath = Path.Combine(MatLibPath, "Material Library.exe");
                 }

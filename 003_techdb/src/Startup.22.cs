@@ -37,9 +37,7 @@ namespace techdb
 
 					adapter.Fill(dt);
 
-					string t = JsonConvert.SerializeObject(dt);
-
-					return t;
+					return JsonConvert.SerializeObject(dt);
 				}
 			}
             catch (System.Exception e)

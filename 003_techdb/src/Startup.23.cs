@@ -27,11 +27,11 @@ namespace techdb
                 {
                     await cnn.OpenAsync();
 
-                    using (var data = cf.GetDataAdapter(args.query))
+                    using (var adapter = cf.GetDataAdapter(args.query))
                     {
                         // Fetch the results.
                         var table = new DataTable();
-                        data.Fill(table);
+                        adapter.Fill(table);
 
                         return JsonConvert.SerializeObject(table);
                     }

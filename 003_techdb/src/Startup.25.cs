@@ -16,8 +16,8 @@ namespace techdb
         public async Task<object> UpdateToolMaterial(dynamic args)
         {
             // Passed by ref so the lookup can set it; its value is not read afterwards here.
-            bool close = false;
-            var matlibObject = GetMatlibObject(ref close);
+            bool is64BitInstalled = false;
+            var matlibObject = GetMatlibObject(ref is64BitInstalled);
             // A null library object means the material library is unavailable, so a failure status
             // is returned before any update is attempted.
             if (matlibObject == null) return new Status(StatusCode.FAILED, "sMatlibIsNotInstalled");

@@ -53,22 +53,21 @@ namespace techdb
                         // The module is matched by a substring of its ToString text.
                         if (m.ToString().Contains(strsearchstr))
                         {
-                            string pNmae = ((ProcessModule)m).FileVersionInfo.ProductName;
-                            strversion = (((ProcessModule)m).FileVersionInfo.ProductVersion).ToLower().Trim().ToString();
+                            strversion = (((ProcessModule)m).FileVersionInfo.ProductVersion).ToLower().Trim();
                             string filterversion = "";
                             if (strversion.Contains("plus"))
                             {
                                 // The same 8/4 split is taken from the head of the product
                                 // version, so both sides have equal length. A null or short
                                 // version throws and is caught below.
-                                filterversion = (strversion.Substring(0, 8)).ToString();
+                                filterversion = strversion.Substring(0, 8);
                             }
                             else
                             {
-                                filterversion = (strversion.Substring(0, 4)).ToString();
+                                filterversion = strversion.Substring(0, 4);
                             }
 
-                            if (addinname.ToLower().Trim().ToString() == filterversion.ToLower().Trim().ToString())
+                            if (addinname.ToLower().Trim() == filterversion.ToLower().Trim())
                             {
                                 // Each matching module in each process adds one, and only zero
                                 // versus non-zero is tested afterwards.
@@ -107,7 +106,7 @@ namespace techdb
 
             Dictionary<string, string> dict = new Dictionary<string, string>();
             ReadConfiguredParamaters(ref dict);
-            string strVersion = GetConnectionString();
+            string connectionString = GetConnectionString();
 
 
             var cf = new ConnectionFactory();
@@ -123,7 +122,7 @@ namespace techdb
             try
             {
 
-                using (var connection = cf.GetConnection(strVersion))
+                using (var connection = cf.GetConnection(connectionString))
                 {
                     await connection.OpenAsync();
                     var adapter = cf.GetDataAdapter(oQry);

@@ -79,14 +79,14 @@ namespace techdb
 
                     if (args.databaseType == "sqlite" && args.trgpath != null)
                     {
-                        string sourceConnectionString = Utils.GetSQLiteConnectionString(args.trgpath);
-                        AddDatabaseLink(sourceConnectionString, "sqlite", newconfiguration);
+                        string connectionString = Utils.GetSQLiteConnectionString(args.trgpath);
+                        AddDatabaseLink(connectionString, "sqlite", newconfiguration);
                     }
                     else if (args.databaseType == "ms-access" && args.trgpath != null)
                     {
-                        string sourceConnectionString = "";
+                        string connectionString = "";
                         // An Access link is added with an empty connection string.
-                        AddDatabaseLink(sourceConnectionString, "ms-access", newconfiguration);
+                        AddDatabaseLink(connectionString, "ms-access", newconfiguration);
                     }
                     status = new Status(StatusCode.SUCCESS, id);
                     return status;

@@ -8,7 +8,7 @@ namespace techdb
 
     public partial class Startup
     {
-        // Function 1: validate database connection
+        // validate database connection
         public async Task<object> sqlDatabaseConnection(dynamic args)
         {
             // Any failure returns FAILED with the exception message, such as a missing member on

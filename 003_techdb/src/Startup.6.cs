@@ -66,7 +66,7 @@ namespace techdb
                 // above escapes the task instead of producing a FAILED status.
                 try
                 {
-                    List<tbdinffileSchema> result_tbdinffileSchema = getresultsschema();
+                    List<tbdinffileSchema> result_tbdinffileSchema = GetToolBlockFiles();
                     Console.WriteLine("created result_tbdinffileSchema");
                     using (_connection = connectionFactory.GetConnection(connstring))
                     {
@@ -95,7 +95,7 @@ namespace techdb
             });
         }
 
-        private List<tbdinffileSchema> getresultsschema() 
+        private List<tbdinffileSchema> GetToolBlockFiles() 
             {
                 List<tbdinffileSchema> result = new List<tbdinffileSchema>();
                 string path = getVirtualMachinePath();
@@ -109,7 +109,7 @@ namespace techdb
                 int i;
                 string blockpath;
                 string blockname = "";
-                string displayablename;
+                string fileExtension;
 
                 string[] files = Directory.GetFiles(path, "*.tbdinf", SearchOption.AllDirectories);
 
@@ -117,16 +117,16 @@ namespace techdb
                 {
                     // Record numbers start at 1, following the order Directory.GetFiles returns.
                     i = index + 1;
-                    blockpath = files[index].ToString().Trim();
+                    blockpath = files[index].Trim();
                     if (blockpath.Contains(".tbdinf"))
                     {
                         blockname = (blockpath.Substring((blockpath.LastIndexOf('\\') + 1), ((blockpath.Length - 1) - blockpath.LastIndexOf('\\'))
-                         ).Replace(".tbdinf", "")).Trim().ToString();
+                         ).Replace(".tbdinf", "")).Trim();
                     }
                     else if (blockpath.Contains(".TBDINF"))
                     {
                         blockname = (blockpath.Substring((blockpath.LastIndexOf('\\') + 1), ((blockpath.Length - 1) - blockpath.LastIndexOf('\\'))
-                        ).Replace(".TBDINF", "")).Trim().ToString();
+                        ).Replace(".TBDINF", "")).Trim();
                     }
                     else
                     {
@@ -134,10 +134,10 @@ namespace techdb
                         blockname = Path.GetFileNameWithoutExtension(blockpath.Substring(blockpath.LastIndexOf('\\') + 1)).Trim();
                     }
 
-                    displayablename = "TBDINF";
-                    result.Add(new tbdinffileSchema(i, blockpath, blockname, displayablename));
+                    fileExtension = "TBDINF";
+                    result.Add(new tbdinffileSchema(i, blockpath, blockname, fileExtension));
                 }
-                return result.ToList();
+                return result;
             }
 
         /// <summary>

@@ -31,21 +31,21 @@ namespace techdb
 
             string sql;
 
-            sql = string.Empty; dynamic cmd = null;
+            sql = string.Empty; dynamic transaction = null;
             int cntfiles = 1;
-            using (cmd = _connection.BeginTransaction())
+            using (transaction = _connection.BeginTransaction())
             {
                 // Deletes every block row first so the renumbered IDs start from 1 without
                 // clashing with old ones.
                 sql = "Delete from TurnToolBlock";
 
-                var command = ConnectionFactory.GetDbCommand(ref _connection, ref cmd, connectionType, sql);
+                var command = ConnectionFactory.GetDbCommand(ref _connection, ref transaction, connectionType, sql);
 
                 using (command)
                 {
                     command.ExecuteNonQuery();
                 }
-                cmd.Commit();
+                transaction.Commit();
             }
 
 
@@ -57,7 +57,7 @@ namespace techdb
                 {
 
 
-                    using (cmd = _connection.BeginTransaction())
+                    using (transaction = _connection.BeginTransaction())
                     {
                         // IDs are numbered from 1 in list order and only advance for items with a
                         // non-empty path. For example, with paths "a", "", "b" the rows get IDs 1
@@ -66,18 +66,18 @@ namespace techdb
                             "(" + cntfiles.ToString() + ",@filepath,@filename,'')";
 
 
-                        var command = ConnectionFactory.GetDbCommand(ref _connection, ref cmd, connectionType, sql);
+                        var command = ConnectionFactory.GetDbCommand(ref _connection, ref transaction, connectionType, sql);
 
                         using (command)
                         {
                             var filePathParameter = command.CreateParameter();
                             filePathParameter.ParameterName = "@filepath";
-                            filePathParameter.Value = item.filepath.ToString();
+                            filePathParameter.Value = item.filepath;
                             command.Parameters.Add(filePathParameter);
 
                             var fileNameParameter = command.CreateParameter();
                             fileNameParameter.ParameterName = "@filename";
-                            fileNameParameter.Value = item.filename.ToString();
+                            fileNameParameter.Value = item.filename;
                             command.Parameters.Add(fileNameParameter);
 
                             if (cntfiles == 95 || cntfiles == 96 || cntfiles == 97 || cntfiles == 98)
@@ -87,7 +87,7 @@ namespace techdb
                             command.ExecuteNonQuery();
                             cntfiles = cntfiles + 1;
                         }
-                        cmd.Commit();
+                        transaction.Commit();
                     }
 
 
@@ -103,18 +103,18 @@ namespace techdb
             // The dialect is read from the connection string, not from connectionType. If it
             // matches none of the three types, the query is empty.
             databaseType = Utils.GetDatabaseType(GetConnectionString());
-            using (cmd = _connection.BeginTransaction())
+            using (transaction = _connection.BeginTransaction())
             {
                 // Update the turning files
                 var query = updatetableusingjoinquery(databaseType, "turntoolblock", "TurnToolTurretTools", "ID", "toolblockid", "ToolBlock_FilePath", "ToolBlock_FilePath");
                 Console.WriteLine(query);
-                var command = ConnectionFactory.GetDbCommand(ref _connection, ref cmd, connectionType, query);
+                var command = ConnectionFactory.GetDbCommand(ref _connection, ref transaction, connectionType, query);
 
                 using (command)
                 {
                     command.ExecuteNonQuery();
                 }
-                cmd.Commit();
+                transaction.Commit();
             }
 
 
@@ -123,17 +123,17 @@ namespace techdb
 
 
             // Same path-based link as above, applied to the tool crib.
-            using (cmd = _connection.BeginTransaction())
+            using (transaction = _connection.BeginTransaction())
             {
                 var query = updatetableusingjoinquery(databaseType, "turntoolblock", "MTToolCrib", "ID", "toolblockid", "ToolBlock_FilePath", "ToolBlock_FilePath");
                 Console.WriteLine(query);
-                var command = ConnectionFactory.GetDbCommand(ref _connection, ref cmd, connectionType, query);
+                var command = ConnectionFactory.GetDbCommand(ref _connection, ref transaction, connectionType, query);
 
                 using (command)
                 {
                     command.ExecuteNonQuery();
                 }
-                cmd.Commit();
+                transaction.Commit();
             }
 
 

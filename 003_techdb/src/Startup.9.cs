@@ -116,8 +116,8 @@ namespace techdb
             // returns an empty list.
             for (var itr = 1; itr <= indexCount; itr++)
             {
-                string mat__name = ((dynamic)matlibObj).MaterialName(itr);
-                lstMat.Add(mat__name);
+                string materialName = ((dynamic)matlibObj).MaterialName(itr);
+                lstMat.Add(materialName);
             }
             return lstMat;
         }
@@ -127,7 +127,7 @@ namespace techdb
             // status carrying the exception message.
             return Task.Run(() =>
             {
-                Status flag;
+                Status status;
 
                 string _sConnStr = GetConnectionString();
                 ConnectionFactory connFactory = new ConnectionFactory();
@@ -145,24 +145,24 @@ namespace techdb
                     {
                         _Connection.Open();
 
-                        var conNType = Utils.IsSQLiteDatabase(ref _Connection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
+                        var connectionType = Utils.IsSQLiteDatabase(ref _Connection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
                         // Tool-material tables are refreshed before the workpiece-material tables,
                         // both over the same open connection.
-                        RefreshAllTMCTable(conNType, ref _Connection, result_Matlibschema);
+                        RefreshAllTMCTable(connectionType, ref _Connection, result_Matlibschema);
                         Console.WriteLine("completed RefreshAllTMCTable");
-                        RefreshAllWPMatTMCTable(conNType, ref _Connection, result_Matlibschema);
+                        RefreshAllWPMatTMCTable(connectionType, ref _Connection, result_Matlibschema);
                         Console.WriteLine("completed tool updation");
                     }
 
-                    flag = new Status(StatusCode.SUCCESS, "sUpdated");
+                    status = new Status(StatusCode.SUCCESS, "sUpdated");
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine("Error (UpdateToolMaterialAsync): " + ex.Message);
-                    flag = new Status(StatusCode.FAILED, ex.Message);
+                    status = new Status(StatusCode.FAILED, ex.Message);
                 }
 
-                return flag;
+                return status;
             });
         }
 
