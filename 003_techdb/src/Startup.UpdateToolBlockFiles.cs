@@ -16,7 +16,7 @@ namespace techdb
                 string connstring = GetConnectionString();
                 ConnectionFactory connectionFactory = new ConnectionFactory();
                 dynamic _connection = null;
-                dynamic _trasanction = null;
+                dynamic _transaction = null;
                 dynamic mConnection = null;
                 Utils.GetDatabaseType(connstring);
 
@@ -28,14 +28,14 @@ namespace techdb
                 using (mConnection = connectionFactory.GetConnection(connstring))
                 {
                     mConnection.Open();
-                    using (_trasanction = mConnection.BeginTransaction())
+                    using (_transaction = mConnection.BeginTransaction())
                     {
                         // The inner replace runs first, so a path containing the 2024 folder
                         // becomes the 2026 one and the outer replace then finds nothing more to
                         // change; paths with neither folder name are left as they are.
                         string updatequery = "update MTToolCrib  set ToolBlock_FilePath = replace (replace(ToolBlock_FilePath,'CAMWorks2024x64','CAMWorks2026x64'),'CAMWorks2025x64','CAMWorks2026x64')";
 						Console.WriteLine(updatequery);
-                        var command = ConnectionFactory.GetDbCommand(ref mConnection, ref _trasanction, connectionType, updatequery);
+                        var command = ConnectionFactory.GetDbCommand(ref mConnection, ref _transaction, connectionType, updatequery);
 
                         using (command)
                         {
@@ -44,20 +44,20 @@ namespace techdb
                         // Each table is rewritten and committed in its own transaction, so a
                         // failure on the second table leaves the first table's path changes in
                         // place.
-                        _trasanction.Commit();
+                        _transaction.Commit();
                     }
 
-                    using (_trasanction = mConnection.BeginTransaction())
+                    using (_transaction = mConnection.BeginTransaction())
                     {
                         string updatequery = "update TurnToolTurretTools  set ToolBlock_FilePath = replace (replace(ToolBlock_FilePath,'CAMWorks2024x64','CAMWorks2026x64'),'CAMWorks2025x64','CAMWorks2026x64')";
 						Console.WriteLine(updatequery);
-                        var command = ConnectionFactory.GetDbCommand(ref mConnection, ref _trasanction, connectionType, updatequery);
+                        var command = ConnectionFactory.GetDbCommand(ref mConnection, ref _transaction, connectionType, updatequery);
 
                         using (command)
                         {
                             command.ExecuteNonQuery();
                         }
-                        _trasanction.Commit();
+                        _transaction.Commit();
                     }
 
                 }
@@ -73,10 +73,10 @@ namespace techdb
                         _connection.Open();
                         connectionType = Utils.IsSQLiteDatabase(ref _connection) ? ConnectionType.SQLiteType : ConnectionType.OleDBType;
 
-                        using (_trasanction = _connection.BeginTransaction())
+                        using (_transaction = _connection.BeginTransaction())
                         {
-                            RefreshToolBlockFileTable(connectionType, ref _connection, ref _trasanction);
-                            _trasanction.Commit();
+                            RefreshToolBlockFileTable(connectionType, ref _connection, ref _transaction);
+                            _transaction.Commit();
                         }
                         RefreshAllToolBlockFile_new(connectionType, ref _connection, result_tbdinffileSchema);
 
@@ -144,12 +144,12 @@ namespace techdb
         /// Replaces any existing TurnToolBlock_bkup with a fresh copy of TurnToolBlock's current
         /// rows.
         /// </summary>
-        private void RefreshToolBlockFileTable(ConnectionType connectionType, ref object _connection, ref object _trasanction)
+        private void RefreshToolBlockFileTable(ConnectionType connectionType, ref object _connection, ref object _transaction)
         {
             string ToolBlockTableName = "TurnToolBlock";
             string selectquery = string.Empty;
 
-            var command = ConnectionFactory.GetDbCommand(ref _connection, ref _trasanction, connectionType);
+            var command = ConnectionFactory.GetDbCommand(ref _connection, ref _transaction, connectionType);
 
                 using (command)
                 {
